@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
-using static ALMERO.Arayuz.Ui;
+using CY.Arayuz;
+using CY.Veri;
+using static CY.Arayuz.Ui;
 using static MusavirMasa.Mm;
 using static MusavirMasa.MmArayuz;
 
@@ -36,7 +36,7 @@ public static class DonemAcSayfasi
             b.Parametreler["ay"] = aySec.SeciliDeger ?? ay;
             b.Yenile();
         });
-        Yigin kok = Ui.Dikey(16, Ui.Kart(FiltreCubugu(Ui.Yazi("Dönem", size: 13, bold: true), aySec, onizle)));
+        Yigin kok = Ui.Dikey(16, Ui.Kart(FiltreCubugu(Ui.Yazi("Dönem", boyut: 13, kalin: true), aySec, onizle)));
         string ozet = string.Join(", ", kapsam.Values.Select(x => x.Beyan.Metin("ad") + " → " + DonemEtiket(x.Donem)
             + " (son tarih " + Tr.TarihBicim(SonTarih(app, x.Beyan, x.Donem)) + ")"));
         kok.Children.Add(Ui.Uyari("Bu ay açılışının kapsamı: " + (ozet.Length > 0 ? ozet : "aktif beyan türü yok")

@@ -106,7 +106,7 @@ public static class EksikBelgeSayfasi
                     new TabloSutunu("Hatırlatma", Hizali: true, Boyut: "Auto"),
                     new TabloSutunu("Sıradaki adım", Boyut: "Auto"),
                     new TabloSutunu(Etiket: string.Empty, Boyut: "Auto"),
-                ], satirlar, onAcma: i => Gezgin.Ac("belge_paketi", idler[i]));
+                ], satirlar, acKayitId: i => Gezgin.Ac("belge_paketi", idler[i]));
                 var buton = Ui.Buton("Seçililere sıradaki hatırlatmayı uygula", "ana", "zil", () =>
                 {
                     // Tag holds the package id as a boxed long, set when the checkbox was created.
@@ -206,7 +206,7 @@ public static class EksikBelgeSayfasi
                 new TabloSutunu("Mesaj", Boyut: "2.6*", Kalin: true),
                 new TabloSutunu("Zaman", Boyut: "Auto"),
                 new TabloSutunu(Etiket: string.Empty, Boyut: "Auto"),
-            ], satirlar, onAcma: i => Gezgin.Ac("iletisim_kaydi", idler[i]), boslukMetni: "Kuyrukta bekleyen mesaj yok.");
+            ], satirlar, acKayitId: i => Gezgin.Ac("iletisim_kaydi", idler[i]), bosMetin: "Kuyrukta bekleyen mesaj yok.");
             govde.Children.Add(Ui.Kart(tablo, "Gönderilmeyi bekleyen mesajlar", tumunu));
             govde.Children.Add(Ui.Ipucu("WhatsApp düğmesi mesajı hazır metinle wa.me üzerinden açar; gönderdikten sonra \"Gönderildi\"yi işaretleyin. Tüm gönderimler iletişim kaydında ispat olarak saklanır. E-postalar Ayarlar › E-posta bölümündeki SMTP hesabıyla gönderilir."));
             return new SayfaIcerigi(govde) { AltBaslik = "Gönderilmeyi bekleyen mükellef mesajları" };

@@ -945,7 +945,7 @@ public static class Mm
     /// <summary>
     /// Tahakkuk satırını mükellefin ilgili dönem işine bağlar; eşleşmezse gerekçe metnini verir.
     /// </summary>
-    public static (Kayit? Is, string? Gerekce) TahakkukEslestir(Uygulama app, TahakkukBilgisi x, string ay, long? beyanId)
+    public static (Kayit? Is, string? Gerekce) TahakkukEslestir(Uygulama app, TahakkukBilgisi x, string ay, long? beyanId = null)
     {
         if (string.IsNullOrEmpty(x.Vkn)) return (null, "VKN/TCKN bulunamadı");
         var m = app.Listele("mukellef", new Kosul { ["vkn_tckn"] = x.Vkn }, null, 1).FirstOrDefault();

@@ -267,7 +267,7 @@ public static class MmArayuz
             }).ToList();
             yigin.Children.Add(Ui.Tablo(new TabloSutunu[] { "Mükellef", "Tamam:sag", new TabloSutunu("Durum", false, "Auto", 0, false) },
                 satirlar,
-                onTik: i => Gezgin.Ac("belge_paketi", eksikler[i].Id)));
+                acKayitId: i => Gezgin.Ac("belge_paketi", eksikler[i].Id)));
         }
         yigin.Children.Add(Ui.Buton("Eksik belge kuyruğu", "hayalet", "zil", () => Gezgin.Sayfa("eksik-belge")));
         return yigin;

@@ -137,7 +137,7 @@ public static class MmDemo
             foreach (var (kod, deger) in m.Ek)
                 k[kod] = deger;
 
-            long id = app.Kaydet("mukellef", k, sessiz: sessiz);
+            long id = app.Kaydet("mukellef", k, secenek: sessiz);
             idler.Add(id);
             profil[id] = new Profil(m.Disiplin, m.Odeme);
         }
@@ -163,7 +163,7 @@ public static class MmDemo
             ["tamamlanma_tarihi"] = Gun(-24),
             ["ek_ucret"] = 7_500,
             ["aciklama"] = "Genel kurul kararı, sermaye taahhüt beyanı ve tescil başvurusu.",
-        }, sessiz: sessiz);
+        }, secenek: sessiz);
 
         foreach (var (geri, ay) in donemler)
         {
@@ -263,7 +263,7 @@ public static class MmDemo
                 r["durum"] = Demo.Sec(new[] { "belge_bekleniyor", "belge_bekleniyor", "kayitta" });
             }
 
-            app.Kaydet("donem_is", r, id: b.Id, sessiz: sessiz);
+            app.Kaydet("donem_is", r, id: b.Id, secenek: sessiz);
         }
 
         // ---------- Belge paketleri ----------
@@ -314,7 +314,7 @@ public static class MmDemo
                 guncellenen["hatirlatma_sayisi"] = sayi;
                 guncellenen["son_hatirlatma"] = sayi > 0 ? Zaman(-(int)Demo.Sayi(2, 4), "09:30:00") : null;
             }
-            app.Kaydet("belge_paketi", guncellenen, id: p.Id, kalemler: kalems, sessiz: sessiz);
+            app.Kaydet("belge_paketi", guncellenen, id: p.Id, satirlar: kalems, secenek: sessiz);
 
             // Gönderilen son hatırlatma iletişim kaydına da yazılır.
             var yeni = app.Bul("belge_paketi", p.Id);
@@ -337,7 +337,7 @@ public static class MmDemo
                     ["planlanan_zaman"] = yeni["son_hatirlatma"],
                     ["gonderim_zamani"] = yeni["son_hatirlatma"],
                     ["gonderen"] = onBuro,
-                }, sessiz: sessiz);
+                }, secenek: sessiz);
             }
         }
 
@@ -350,7 +350,7 @@ public static class MmDemo
             {
                 ["esmm_durum"] = gecmis ? "kesildi" : Demo.Sec(new[] { "hazir", "taslak" }),
                 ["esmm_no"] = gecmis ? "SMM" + fat.Metin("duzenleme_tarihi")[..4] + (1000 + f++).ToString("000000000", Inv) : null,
-            }, id: fat.Id, sessiz: sessiz);
+            }, id: fat.Id, secenek: sessiz);
 
             string durum = profil[fat.Tam("mukellef_id")].Odeme;
             // An invoice whose period is not one of the five gives the default tuple, so its Geri
@@ -382,7 +382,7 @@ public static class MmDemo
                     ["buro_fatura_id"] = Demo.Olasilik(50) ? fat.Id : null,
                     ["tahsil_eden"] = Demo.Sec(new[] { onBuro, smmm }),
                     ["aciklama"] = $"{Mm.DonemEtiket(fat.Metin("donem"))} müşavirlik ücreti",
-                }, sessiz: sessiz);
+                }, secenek: sessiz);
             }
             else if (durum == "kotu" && ay == 4) // kısmi ödeme örneği
             {
@@ -394,7 +394,7 @@ public static class MmDemo
                     ["yontem"] = "nakit",
                     ["tahsil_eden"] = onBuro,
                     ["aciklama"] = "Kısmi ödeme — kalanı ay sonunda",
-                }, sessiz: sessiz);
+                }, secenek: sessiz);
             }
         }
 
@@ -424,7 +424,7 @@ public static class MmDemo
                 ["tamamlanma_tarihi"] = g.Item8 == "tamamlandi" ? Gun(-3) : null,
                 ["ek_ucret"] = g.Item9,
                 ["tekrar"] = g.Item10,
-            }, sessiz: sessiz);
+            }, secenek: sessiz);
         }
 
         // ---------- Gelen tebligatlar ----------
@@ -452,7 +452,7 @@ public static class MmDemo
                 ["durum"] = t.Item7,
                 ["mukellefe_bildirim"] = t.Item7 == "yeni" ? null : Zaman(t.Item5 + 1, "11:20:00"),
                 ["sonuc"] = t.Item7 is "cevaplandi" or "kapandi" ? "Cevap yazısı ve ekleri süresinde verildi." : null,
-            }, sessiz: sessiz);
+            }, secenek: sessiz);
         }
 
         // ---------- Personel hareketleri ----------
@@ -486,7 +486,7 @@ public static class MmDemo
                 ["bildirildi"] = ph.Item6,
                 ["bildirim_tarihi"] = ph.Item7 == null ? null : Gun(ph.Item7.Value),
                 ["isleyen"] = ph.Item6 != 0 ? p1 : null,
-            }, sessiz: sessiz);
+            }, secenek: sessiz);
         }
 
         // ---------- Sertifikalar ----------
@@ -515,7 +515,7 @@ public static class MmDemo
                 ["gecerlilik_bitis"] = s.End == null ? null : Gun(s.End.Value),
                 ["saglayici"] = s.Saglayici,
                 ["sorumlu"] = s.Sorumlu,
-            }, sessiz: sessiz);
+            }, secenek: sessiz);
         }
 
         // ---------- Son dönem: ödeme bildirimleri ve iletişim kayıtları ----------
@@ -534,7 +534,7 @@ public static class MmDemo
             ["durum"] = "gonderildi",
             ["planlanan_zaman"] = Zaman(-2, "15:40:00"),
             ["gonderen"] = p1,
-        }, sessiz: sessiz);
+        }, secenek: sessiz);
 
         app.Kaydet("iletisim_kaydi", new Kayit
         {
@@ -545,7 +545,7 @@ public static class MmDemo
             ["icerik"] = $"Sayın Yönetim Kurulu,\nKooperatifimizin müşavirlik ücreti bakiyesi {Tr.ParaBicim(Mm.Bakiye(app, idler[9]), "₺")} tutarındadır. Ödemenizi rica ederiz.\nKaya & Demir Mali Müşavirlik",
             ["durum"] = "kuyrukta",
             ["planlanan_zaman"] = Zaman(0, "09:00:00"),
-        }, sessiz: sessiz);
+        }, secenek: sessiz);
 
         app.Kaydet("iletisim_kaydi", new Kayit
         {
@@ -557,7 +557,7 @@ public static class MmDemo
             ["durum"] = "gonderildi",
             ["planlanan_zaman"] = Zaman(-9, "11:00:00"),
             ["gonderen"] = smmm,
-        }, sessiz: sessiz);
+        }, secenek: sessiz);
 
         // Bir mükellef büroyla çalışmayı bıraktı.
         app.Kaydet("mukellef", new Kayit
@@ -565,7 +565,7 @@ public static class MmDemo
             ["durum"] = "ayrildi",
             ["ayrilis_tarihi"] = Gun(-8),
             ["notlar"] = "Firma faaliyetini İnegöl'deki başka bir büroya devretti; devir protokolü imzalandı.",
-        }, id: idler[13], sessiz: sessiz);
+        }, id: idler[13], secenek: sessiz);
     }
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

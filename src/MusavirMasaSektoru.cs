@@ -100,7 +100,7 @@ namespace MusavirMasa
             d.KaydetOnce("mukellef", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.MukellefOnce(k, eski, app); });
             d.KaydetSonra("mukellef", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { Mm.MukellefSonra(k, eski, app); });
             d.ListeKosul("mukellef", PersonelKosul("sorumlu"));
-            d.DetayEk("mukellef", MmArayuz.MukellefOzeti);
+            d.DetayEk("mukellef", delegate(Kayit k, Uygulama app) { return MmArayuz.MukellefOzeti(k, app); });
             d.SatirRengi("mukellef", delegate(Kayit k, Uygulama app)
             {
                 if (k.Metin("durum") == "ayrildi") return "gri";
@@ -138,7 +138,7 @@ namespace MusavirMasa
             d.Sanal("donem_is", "kalan_gun", delegate(Kayit k, Uygulama app) { return (object) Mm.KalanGun(k); });
             d.KaydetOnce("donem_is", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.IsOnce(k, eski, app); });
             d.ListeKosul("donem_is", PersonelKosul("atanan"));
-            d.DetayEk("donem_is", MmArayuz.IsSuresi);
+            d.DetayEk("donem_is", delegate(Kayit k, Uygulama app) { return MmArayuz.IsSuresi(k, app); });
             d.SatirRengi("donem_is", delegate(Kayit k, Uygulama app)
             {
                 // Order matters: an overdue job stays red even if it is also exempt or paid, and
@@ -156,7 +156,7 @@ namespace MusavirMasa
             d.KaydetOnce("belge_paketi", delegate(Kayit p, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.PaketOnce(p, eski, app, kalemler); });
             d.KaydetSonra("belge_paketi", delegate(Kayit p, Kayit eski, Uygulama app, List<Kayit> kalemler) { Mm.PaketSonra(p, eski, app); });
             d.ListeKosul("belge_paketi", PersonelKosul("sorumlu"));
-            d.DetayEk("belge_paketi", MmArayuz.PaketDurumu);
+            d.DetayEk("belge_paketi", delegate(Kayit k, Uygulama app) { return MmArayuz.PaketDurumu(k, app); });
             d.SatirRengi("belge_paketi", delegate(Kayit k, Uygulama app)
             {
                 if (k.Metin("durum") == "tamam") return "yesil";
@@ -188,7 +188,7 @@ namespace MusavirMasa
             // ---------- SGK personel hareketi (mükellef × ay) ----------
             d.KaydetOnce("personel_hareket", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.PersonelOnce(k, eski, app); });
             d.KaydetSonra("personel_hareket", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { Mm.PersonelSonra(k, eski, app); });
-            d.DetayEk("personel_hareket", MmArayuz.PersonelKaniti);
+            d.DetayEk("personel_hareket", delegate(Kayit k, Uygulama app) { return MmArayuz.PersonelKaniti(k, app); });
             d.SatirRengi("personel_hareket", delegate(Kayit k, Uygulama app)
             {
                 // Once the movement is reported no colour applies; otherwise overdue is red and
@@ -230,7 +230,7 @@ namespace MusavirMasa
             // ---------- Yetki / Sertifika ----------
             d.Sanal("yetki_sertifika", "sifre_var", delegate(Kayit k, Uygulama app) { return k.Bos("sifre_sifreli") ? 0 : 1; });
             d.KaydetOnce("yetki_sertifika", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.YetkiOnce(k, eski, app); });
-            d.DetayEk("yetki_sertifika", MmArayuz.YetkiDetay);
+            d.DetayEk("yetki_sertifika", delegate(Kayit k, Uygulama app) { return MmArayuz.YetkiDetay(k, app); });
             d.SatirRengi("yetki_sertifika", delegate(Kayit k, Uygulama app)
             {
                 if (k.Bos("gecerlilik_bitis")) return null;
@@ -265,7 +265,7 @@ namespace MusavirMasa
             // ---------- Mesaj kuyruğu ----------
             d.KaydetOnce("iletisim_kaydi", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.MesajOnce(k, eski, app); });
             d.KaydetSonra("iletisim_kaydi", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { Mm.MesajSonra(k, eski, app); });
-            d.DetayEk("iletisim_kaydi", MmArayuz.MesajDetay);
+            d.DetayEk("iletisim_kaydi", delegate(Kayit k, Uygulama app) { return MmArayuz.MesajDetay(k, app); });
             d.SatirRengi("iletisim_kaydi", delegate(Kayit k, Uygulama app)
             {
                 string dt = k.Metin("durum");
@@ -314,12 +314,12 @@ namespace MusavirMasa
             // When no open job is overdue this scenario is skipped rather than opening the board
             // with an empty period.
             if (!string.IsNullOrEmpty(gecikenDonem))
-                yield return new EkranSenaryosu("sayfa-is-panosu-geciken", "s:is-panosu", new { donem = gecikenDonem, satir = "1" });
-            yield return new EkranSenaryosu("sayfa-donem-ac-bu-ay", "s:donem-ac", new { donem = Mm.BuAy() });
-            yield return new EkranSenaryosu("sayfa-eksik-belge-kuyruk", "s:eksik-belge", new { filtre = "kuyruk" });
+                yield return new EkranSenaryosu("sayfa-is-panosu-geciken", "s:is-panosu", new { ay = gecikenDonem, geciken = "1" });
+            yield return new EkranSenaryosu("sayfa-donem-ac-bu-ay", "s:donem-ac", new { ay = Mm.BuAy() });
+            yield return new EkranSenaryosu("sayfa-eksik-belge-kuyruk", "s:eksik-belge", new { sekme = "kuyruk" });
             var turu = app.Listele("beyan_turu", new Kosul { ["kod"] = "kdv1" }, null, 1).FirstOrDefault();
             if (turu != null)
-                yield return new EkranSenaryosu("sayfa-tahakkuk-kdv", "s:tahakkuk", new { turu = turu.Id });
+                yield return new EkranSenaryosu("sayfa-tahakkuk-kdv", "s:tahakkuk", new { beyan = turu.Id });
             // Picks the first active client priced at or above tariff, so the detail screen shows
             // a row without the yellow warning.
             var mukellef = app.Listele("mukellef", new Kosul { ["tarife_alti"] = 0, ["durum"] = "aktif" }, "id ASC", 1).FirstOrDefault();

@@ -60,7 +60,7 @@ public static class TahakkukSayfasi
             b.Yenile();
         });
         Yigin govde = Ui.Dikey(16,
-            Ui.Kart(MmArayuz.FiltreCubugu(Ui.Yazi("Dönem", etiket: true), aySec, beyanSec, goster)));
+            Ui.Kart(MmArayuz.FiltreCubugu(Ui.Yazi("Dönem", kalin: true), aySec, beyanSec, goster)));
 
         // Eşleştirme sonucu
         EslesmeSonucu? s = _sonuc;
@@ -71,12 +71,12 @@ public static class TahakkukSayfasi
             _sonuc = null;
             govde.Children.Add(Ui.Izgara(
                 [
-                    Ui.Kart(Ui.Tablo([new("Dosya / satır", Oran: "1.4*", Mono: true), new("Eşleştiği iş", Oran: "1.6*", Mono: true), "Tutar:sag"],
+                    Ui.Kart(Ui.Tablo([new("Dosya / satır", Boyut: "1.4*", Mono: true), new("Eşleştiği iş", Boyut: "1.6*", Mono: true), "Tutar:sag"],
                         s.Eslesen.Select(x => new object[] { x.Satir, x.Is, x.Tutar }),
-                        satir: r => Gezgin.Ac("donem_is", s.Eslesen[r].IsId), bos: "Eşleşen yok."),
+                        acKayitId: r => Gezgin.Ac("donem_is", s.Eslesen[r].IsId), bosMetin: "Eşleşen yok."),
                         "Eşleşenler (" + s.Eslesen.Count.ToString(Inv) + ")"),
-                    Ui.Kart(Ui.Tablo([new("Dosya / satır", Oran: "1.4*", Mono: true), new("Neden", Oran: "1.6*", Mono: true)],
-                        s.Eslesmeyen.Select(x => new object[] { x.Satir, x.Neden }), bos: "Eşleşmeyen yok."),
+                    Ui.Kart(Ui.Tablo([new("Dosya / satır", Boyut: "1.4*", Mono: true), new("Neden", Boyut: "1.6*", Mono: true)],
+                        s.Eslesmeyen.Select(x => new object[] { x.Satir, x.Neden }), bosMetin: "Eşleşmeyen yok."),
                         "Elle eşleştirilecekler (" + s.Eslesmeyen.Count.ToString(Inv) + ")"),
                 ], 2, 16, 380));
         }
@@ -190,7 +190,7 @@ public static class TahakkukSayfasi
         TabloGorunumu tablo = Ui.Tablo(
             [new(string.Empty, false, "46"), new("Mükellef", false, "2*", 0, true), new("Beyan", false, "1.2*", 0, true), new("Son tarih"), new("Durum"),
              new("Fiş no"), new("Tutar", true), new("Vade"), new("PDF", false, "1*")],
-            satirG, ayak: [null, "Toplam", null, null, null, null, CY.Veri.Tr.ParaBicim(topTutar), null, null]);
+            satirG, dipnot: [null, "Toplam", null, null, null, null, CY.Veri.Tr.ParaBicim(topTutar), null, null]);
 
         Button kaydet = Ui.Buton("Tutarları kaydet", "ikincil", "kaydet", () =>
         {
@@ -226,7 +226,7 @@ public static class TahakkukSayfasi
                 try
                 {
                     // An empty slip number is stored as null rather than as an empty string.
-                    app.Kaydet("donem_is", new CY.Veri.Kayit { ["tahakkuk_tutari"] = t, ["odeme_vadesi"] = d, ["tahakkuk_no"] = n.Length > 0 ? n : null }, o.Id, silSecenek: CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("donem_is", new CY.Veri.Kayit { ["tahakkuk_tutari"] = t, ["odeme_vadesi"] = d, ["tahakkuk_no"] = n.Length > 0 ? n : null }, o.Id, secenek: CY.Veri.KaydetSecenek.SessizSecenek);
                     sayi++;
                 }
                 catch (CY.Veri.Hata ex)
@@ -328,7 +328,7 @@ public static class TahakkukSayfasi
                 // still counts as matched.
                 if (altk.Count > 0)
                 {
-                    app.Kaydet("donem_is", altk, kaydi.Id, silSecenek: CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("donem_is", altk, kaydi.Id, secenek: CY.Veri.KaydetSecenek.SessizSecenek);
                 }
                 EslesenS.Add((satir,
                     app.GorunumAdi("mukellef", kaydi.Tam("mukellef_id")) + " · " + app.GorunumAdi("beyan_turu", kaydi.Tam("beyan_turu_id")) + " · " + Mm.DonemEtiket(kaydi.Metin("donem")),
