@@ -302,6 +302,7 @@ namespace MusavirMasa
             // ---------- Yaşam kancaları ----------
             d.Baslangic(MmKatalog.Yukle);
             d.Demo(MmDemo.Yukle);
+            d.Gunluk(delegate(Uygulama app) { Mm.HatirlatmalariIsle(app); });
             MmTestler.Kaydet(d);
         }
 

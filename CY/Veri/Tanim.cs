@@ -122,6 +122,7 @@ public sealed class AlanTanim
         Varsayilan = Tanim.Deger(dugum["varsayilan"]);
         Zorunlu = Cevir.Bool(Tanim.Deger(dugum["zorunlu"]));
         Liste = Cevir.Bool(Tanim.Deger(dugum["liste"]));
+        Gizli = Cevir.Bool(Tanim.Deger(dugum["gizli"]));
         Formul = Tanim.Metin(dugum["formul"]);
         Numara = Tanim.Metin(dugum["numara"]);
         Aciklama = Tanim.Metin(dugum["aciklama"]);
@@ -145,6 +146,9 @@ public sealed class AlanTanim
 
     /// <summary>Listede sütun olarak gösterilir.</summary>
     public bool Liste { get; }
+
+    /// <summary>Listede ve formda gösterilmez (ör. şifreli değer).</summary>
+    public bool Gizli { get; }
 
     /// <summary>Kaydederken hesaplanan değer, ör. "miktar * birim_fiyat" ya da "toplam(tutar)".</summary>
     public string? Formul { get; }
