@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -37,7 +36,7 @@ internal static class EkranCekimi
                     if (s.Hedef.StartsWith("s:", StringComparison.Ordinal))
                     {
                         var kod = s.Hedef[2..];
-                        ana.SayfaAc(kod, Parametreler(s.Parametre), !app.Davranis.Sayfalar.ContainsKey(kod) && app.Davranis.Raporlar.ContainsKey(kod), false);
+                        ana.SayfaAc(kod, Gezgin.Parametreler(s.Parametre), !app.Davranis.Sayfalar.ContainsKey(kod) && app.Davranis.Raporlar.ContainsKey(kod), false);
                     }
                     else if (s.Hedef.StartsWith("v:", StringComparison.Ordinal))
                     {
@@ -70,17 +69,6 @@ internal static class EkranCekimi
             }
         }
         return hatali == 0 ? 0 : 1;
-    }
-
-    /// <summary>Parametre nesnesinin ortak özellikleri, değişmez kültürle metin (null atlanır).</summary>
-    private static Dictionary<string, string> Parametreler(object? nesne)
-    {
-        var p = new Dictionary<string, string>(StringComparer.Ordinal);
-        if (nesne == null) return p;
-        foreach (var o in nesne.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
-            if (o.CanRead && o.GetIndexParameters().Length == 0 && o.GetValue(nesne) is { } deger)
-                p[o.Name] = Convert.ToString(deger, CultureInfo.InvariantCulture) ?? string.Empty;
-        return p;
     }
 
     /// <summary>Öğeyi sabit boyutta yerleştirir, bekleyen işleri bitirir ve 96 dpi PNG olarak yazar.</summary>

@@ -30,12 +30,16 @@ public static class Gezgin
     /// <summary>Kayıtlı sayfayı açar; parametre nesnesinin özellikleri değişmez kültürle metne çevrilir (null atlanır).</summary>
     public static void Sayfa(string kod, object? parametreler = null)
     {
-        var ac = Kabuk.SayfaAc;
-        if (ac == null) return;
+        Kabuk.SayfaAc?.Invoke(kod, Parametreler(parametreler));
+    }
+
+    /// <summary>Parametre nesnesinin özellikleri, değişmez kültürle metin (null atlanır).</summary>
+    internal static Dictionary<string, string> Parametreler(object? nesne)
+    {
         var p = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var (ad, deger) in Ozellikler(parametreler))
+        foreach (var (ad, deger) in Ozellikler(nesne))
             if (deger != null) p[ad] = Convert.ToString(deger, CultureInfo.InvariantCulture) ?? string.Empty;
-        ac(kod, p);
+        return p;
     }
 
     /// <summary>Kaydın belgesini (Davranis.BelgeYaz) PDF olarak üretip açar.</summary>

@@ -154,4 +154,23 @@ public class VeriKurallariTestleri : IDisposable
         Assert.Empty(App.Kalemler("buro_fatura", f1));
         Assert.Equal("odendi", App.Bul("buro_fatura", f2)!.Metin("odeme_durumu"));
     }
+    [Fact]
+    public void Dosya_medya_klasorune_kopyalanir_eposta_ayarsizken_gonderilmez()
+    {
+        var kaynak = Path.Combine(_g.Klasor, "1234567890_KDV_202609.pdf");
+        File.WriteAllText(kaynak, "pdf");
+        var ilk = App.DosyaKaydet(kaynak, "tahakkuk", false);
+        var ikinci = App.DosyaKaydet(kaynak, "tahakkuk", false);
+        Assert.Equal("tahakkuk/1234567890_KDV_202609.pdf", ilk);
+        Assert.NotEqual(ilk, ikinci);
+        Assert.Equal("pdf", File.ReadAllText(App.DosyaYolu(ikinci)!));
+        Assert.Equal("1234567890_KDV_202609.pdf", App.Goster("donem_is", "tahakkuk_pdf", ilk));
+        Assert.Null(App.DosyaYolu("../veri.sqlite"));
+        Assert.Throws<Hata>(() => App.DosyaKaydet(Path.Combine(_g.Klasor, "yok.pdf"), "tahakkuk", false));
+
+        var mid = App.Kaydet("mukellef", new Kayit { ["unvan"] = "Posta Ltd.", ["eposta"] = "muhasebe@ornek.test" }, secenek: KaydetSecenek.SessizSecenek);
+        var (ok, hata) = Mm.EpostaGonder(App, new Kayit { ["mukellef_id"] = mid, ["konu"] = "Konu", ["icerik"] = "Metin" });
+        Assert.False(ok);
+        Assert.Contains("E-posta ayarları", hata, StringComparison.Ordinal);
+    }
 }
