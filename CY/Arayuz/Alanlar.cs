@@ -209,10 +209,13 @@ public sealed class ParaAlani : UserControl
     }
 }
 
-/// <summary>Alan öğelerinin ortak kuruluşu: üstte etiket, altta girdi; içerdeki tıklamalar tablo satırına geçmez.</summary>
+/// <summary>
+/// Alan öğelerinin ortak kuruluşu: üstte etiket, altta girdi; içerdeki tıklamalar tablo satırına geçmez.
+/// Kurulan alanı geri verir.
+/// </summary>
 internal static class AlanKurucu
 {
-    internal static void Kur(UserControl alan, string? etiket, FrameworkElement girdi)
+    internal static UserControl Kur(UserControl alan, string? etiket, FrameworkElement girdi)
     {
         alan.Focusable = false;
         alan.IsTabStop = false;
@@ -238,5 +241,6 @@ internal static class AlanKurucu
         }
         // Alan içindeki tıklama işlenmiş sayılır; çevreleyen tablo satırı ya da kart açılmaz.
         alan.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler((_, e) => e.Handled = true), true);
+        return alan;
     }
 }

@@ -123,7 +123,7 @@ internal sealed class AnaPencere : Window
 
         Kabuk.KayitAc = (v, id) => KayitAc(v, id);
         Kabuk.ListeAc = (v, filtre) => ListeAc(v, filtre);
-        Kabuk.SayfaAc = (kod, p) => SayfaAc(kod, p, !_app.Davranis.Sayfalar.ContainsKey(kod) && _app.Davranis.Raporlar.ContainsKey(kod));
+        Kabuk.SayfaAc = (kod, p) => SayfaAc(kod, p, RaporMu(kod));
         Kabuk.Yazdir = Yazdir;
         Kabuk.Bildir = Bildir;
         KayitIslemleri.Degisti += KayitDegisti;
@@ -147,7 +147,7 @@ internal sealed class AnaPencere : Window
 
     // ---------------- gezinme ----------------
 
-    public void PanoAc(bool gecmis = false) => Git("pano", "pano", PanoGorunumu, gecmis);
+    public void PanoAc() => Git("pano", "pano", PanoGorunumu, false);
 
     /// <summary>Varlık listesini (alan = değer süzgeciyle) açar.</summary>
     public void ListeAc(string varlik, IReadOnlyDictionary<string, object?>? filtre, bool gecmis = true)
@@ -176,6 +176,9 @@ internal sealed class AnaPencere : Window
         var anahtar = (rapor ? "rapor:" : "sayfa:") + kod;
         Git(anahtar, anahtar, ciz, gecmis);
     }
+
+    /// <summary>Kod yalnız rapor olarak kayıtlıysa true (aynı kodlu sayfa önce gelir).</summary>
+    internal bool RaporMu(string kod) => !_app.Davranis.Sayfalar.ContainsKey(kod) && _app.Davranis.Raporlar.ContainsKey(kod);
 
     /// <summary>Kaydın belgesini PDF olarak veri klasörüne yazar ve açar.</summary>
     public void Yazdir(string varlik, long id, string kod)
@@ -313,7 +316,7 @@ internal sealed class AnaPencere : Window
     private void MenuKur()
     {
         var k = _app.Kimlik;
-        MenuOgesi("pano", "Pano", "izgara", () => PanoAc());
+        MenuOgesi("pano", "Pano", "izgara", PanoAc);
         MenuBolumu("Kayıtlar");
         foreach (var (ad, t) in _app.Tanim.Varliklar)
             if (k.Izin(ad, "oku")) MenuOgesi("liste:" + ad, t.Cogul, t.Simge ?? "liste", () => ListeAc(ad, null, false));

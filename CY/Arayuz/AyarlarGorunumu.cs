@@ -23,10 +23,10 @@ internal static class AyarlarGorunumu
         var buroKaydet = Ui.Buton("Kaydet", "ana", "kaydet", () => Dene(bildir, () =>
         {
             if (firma.Deger.Trim().Length == 0) throw new Hata(sektor.FirmaEtiketi + " adı boş bırakılamaz.");
-            app.AyarYaz("firma_adi", Bosa(firma.Deger));
-            app.AyarYaz("firma_telefon", Bosa(telefon.Deger));
-            app.AyarYaz("firma_eposta", Bosa(eposta.Deger));
-            app.AyarYaz("firma_adres", Bosa(adres.Deger));
+            app.AyarYaz("firma_adi", AlanEditoru.BosIseNull(firma.Deger));
+            app.AyarYaz("firma_telefon", AlanEditoru.BosIseNull(telefon.Deger));
+            app.AyarYaz("firma_eposta", AlanEditoru.BosIseNull(eposta.Deger));
+            app.AyarYaz("firma_adres", AlanEditoru.BosIseNull(adres.Deger));
             bildir("basari", sektor.FirmaEtiketi + " bilgileri kaydedildi.");
         }));
         govde.Children.Add(Ui.Kart(Ui.Dikey(16, Ui.Izgara(new UIElement[] { firma, telefon, eposta }, 3, 20, 260), adres),
@@ -45,12 +45,12 @@ internal static class AyarlarGorunumu
         {
             var p = port.Deger.Trim();
             if (p.Length > 0 && (!Cevir.SayisalMi(p) || Cevir.Tam(p) is < 1 or > 65535)) throw new Hata("Port 1–65535 arasında bir sayı olmalı.");
-            app.AyarYaz("eposta_sunucu", Bosa(sunucu.Deger));
+            app.AyarYaz("eposta_sunucu", AlanEditoru.BosIseNull(sunucu.Deger));
             app.AyarYaz("eposta_port", p.Length > 0 ? p : "587");
             app.AyarYaz("eposta_ssl", ssl.Deger ? "1" : "0");
-            app.AyarYaz("eposta_kullanici", Bosa(kullanici.Deger));
+            app.AyarYaz("eposta_kullanici", AlanEditoru.BosIseNull(kullanici.Deger));
             if (sifre.Password.Length > 0) app.AyarYaz("eposta_sifre", sifre.Password);
-            app.AyarYaz("eposta_gonderen", Bosa(gonderen.Deger));
+            app.AyarYaz("eposta_gonderen", AlanEditoru.BosIseNull(gonderen.Deger));
             sifre.Clear();
             bildir("basari", "E-posta ayarları kaydedildi.");
         }));
@@ -63,8 +63,6 @@ internal static class AyarlarGorunumu
     private static UIElement ProgramAyarlari(Uygulama app, Action<string, string> bildir)
     {
         var editorler = new List<(string Anahtar, string Ilk, AlanEditoru Editor)>();
-        var kisa = new List<UIElement>();
-        var uzun = Ui.Dikey(16);
         foreach (var (anahtar, a) in app.Tanim.Ayarlar)
         {
             var varsayilan = Cevir.Metin(a.Varsayilan);
@@ -76,8 +74,6 @@ internal static class AyarlarGorunumu
             }.Where(x => !string.IsNullOrEmpty(x)));
             var e = AlanEditoru.Olustur(app, a, ilk, null, false, bildir, ipucu: ipucu);
             editorler.Add((anahtar, ilk, e));
-            if (a.Tur == "uzun_metin") uzun.Children.Add(e.Oge);
-            else kisa.Add(e.Oge);
         }
         var kaydet = Ui.Buton("Kaydet", "ana", "kaydet", () => Dene(bildir, () =>
         {
@@ -102,7 +98,7 @@ internal static class AyarlarGorunumu
             foreach (var (anahtar, deger) in yazilacak) app.AyarYaz(anahtar, deger);
             bildir("basari", "Program ayarları kaydedildi.");
         }));
-        return Ui.Kart(Ui.Dikey(16, Ui.Izgara(kisa, 3, 20, 260), uzun.Children.Count > 0 ? uzun : null), "Program Ayarları", kaydet);
+        return Ui.Kart(AlanEditoru.Duzen(editorler.Select(x => x.Editor)), "Program Ayarları", kaydet);
     }
 
     private static bool Ayni(string tur, string ilk, string? yeni)
@@ -120,8 +116,6 @@ internal static class AyarlarGorunumu
         "secim" => a.Secenekler != null && a.Secenekler.TryGetValue(deger, out var etiket) ? etiket : deger,
         _ => deger,
     };
-
-    private static string? Bosa(string metin) => metin.Trim() is { Length: > 0 } m ? m : null;
 
     private static void Dene(Action<string, string> bildir, Action islem)
     {

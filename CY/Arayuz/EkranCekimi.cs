@@ -36,7 +36,7 @@ internal static class EkranCekimi
                     if (s.Hedef.StartsWith("s:", StringComparison.Ordinal))
                     {
                         var kod = s.Hedef[2..];
-                        ana.SayfaAc(kod, Gezgin.Parametreler(s.Parametre), !app.Davranis.Sayfalar.ContainsKey(kod) && app.Davranis.Raporlar.ContainsKey(kod), false);
+                        ana.SayfaAc(kod, Gezgin.Parametreler(s.Parametre), ana.RaporMu(kod), false);
                     }
                     else if (s.Hedef.StartsWith("v:", StringComparison.Ordinal))
                     {

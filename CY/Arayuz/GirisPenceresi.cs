@@ -82,9 +82,7 @@ internal sealed class GirisPenceresi : Window
         kutu.MinHeight = 30;
         kutu.Padding = new Thickness(6, 4, 6, 4);
         kutu.VerticalContentAlignment = VerticalAlignment.Center;
-        var alan = new UserControl();
-        AlanKurucu.Kur(alan, etiket, kutu);
-        return alan;
+        return AlanKurucu.Kur(new UserControl(), etiket, kutu);
     }
 
     /// <summary>Giriş ve kurulum pencerelerinin ortak ayarları.</summary>

@@ -46,17 +46,10 @@ internal sealed class KayitFormu
         }
         bool yazabilir = _app.Kimlik.Izin(_varlik, "yaz");
 
-        var editorler = new List<AlanEditoru>();
-        var kisa = new List<UIElement>();
-        var uzun = Ui.Dikey(16);
-        foreach (var a in t.Alanlar.Values.Where(a => !a.Gizli))
-        {
-            var e = AlanEditoru.Olustur(_app, a, kayit[a.Ad], _varlik, !yazabilir || a.Hesaplanan, _ana.Bildir, ipucu: a.Aciklama);
-            editorler.Add(e);
-            if (a.Tur == "uzun_metin") uzun.Children.Add(e.Oge);
-            else kisa.Add(e.Oge);
-        }
-        var govde = Ui.Dikey(16, Ui.Kart(Ui.Dikey(16, Ui.Izgara(kisa, 3, 20, 260), uzun.Children.Count > 0 ? uzun : null)));
+        var editorler = t.Alanlar.Values.Where(a => !a.Gizli)
+            .Select(a => AlanEditoru.Olustur(_app, a, kayit[a.Ad], _varlik, !yazabilir || a.Hesaplanan, _ana.Bildir, ipucu: a.Aciklama))
+            .ToList();
+        var govde = Ui.Dikey(16, Ui.Kart(AlanEditoru.Duzen(editorler)));
 
         KalemTablosu? kalemler = null;
         if (t.Kalem != null)
@@ -92,7 +85,7 @@ internal sealed class KayitFormu
         var araclar = Ui.Yatay(10,
             yazabilir ? Ui.Buton("Kaydet", "ana", "kaydet", () => Kaydet(editorler, kalemler)) : null,
             _id > 0 && _app.Kimlik.Izin(_varlik, "sil") ? Ui.Buton("Sil", "ikincil", "kapat", () => Sil(t, kayit)) : null);
-        var baslik = _id > 0 ? _app.GorunumAdi(_varlik, kayit) : "Yeni " + ListeGorunumu.Kucuk(t.Etiket);
+        var baslik = _id > 0 ? _app.GorunumAdi(_varlik, kayit) : "Yeni " + Tr.TrKucuk(t.Etiket);
         var alt = (_id > 0 ? t.Etiket : string.Empty) + (yazabilir ? string.Empty : (_id > 0 ? " · " : string.Empty) + "salt okunur");
         return new Gorunum(baslik, govde, alt, araclar);
     }
@@ -305,6 +298,19 @@ internal sealed class AlanEditoru
         return e;
     }
 
+    /// <summary>Düzenleyicilerin yerleşimi: kısa alanlar üç sütunlu ızgarada, uzun metinler altında tam genişlikte.</summary>
+    public static UIElement Duzen(IEnumerable<AlanEditoru> editorler)
+    {
+        var kisa = new List<UIElement>();
+        var uzun = Ui.Dikey(16);
+        foreach (var e in editorler)
+        {
+            if (e.Alan.Tur == "uzun_metin") uzun.Children.Add(e.Oge);
+            else kisa.Add(e.Oge);
+        }
+        return Ui.Dikey(16, Ui.Izgara(kisa, 3, 20, 260), uzun.Children.Count > 0 ? uzun : null);
+    }
+
     /// <summary>Kayda yazılacak değer; false ise alan gönderilmez.</summary>
     public bool Oku(out object? deger)
     {
@@ -431,9 +437,7 @@ internal sealed class AlanEditoru
             }));
             _oku = () => (true, yol);
         }
-        var alan = new UserControl();
-        AlanKurucu.Kur(alan, etiket, satir);
-        return alan;
+        return AlanKurucu.Kur(new UserControl(), etiket, satir);
     }
 
     private static FrameworkElement SaltOkunurAlan(string? etiket, string metin)
@@ -446,12 +450,11 @@ internal sealed class AlanEditoru
             Child = Ui.Yazi(metin.Length > 0 ? metin : "—"),
         };
         kutu.SetResourceReference(Border.BackgroundProperty, "HeaderBrush");
-        var alan = new UserControl();
-        AlanKurucu.Kur(alan, etiket, kutu);
-        return alan;
+        return AlanKurucu.Kur(new UserControl(), etiket, kutu);
     }
 
-    private static string? BosIseNull(string metin) => metin.Trim() is { Length: > 0 } m ? m : null;
+    /// <summary>Kırpılmış metin; boşsa null.</summary>
+    internal static string? BosIseNull(string metin) => metin.Trim() is { Length: > 0 } m ? m : null;
 
     /// <summary>Sayı: değişmez yazım ("1234.5") ya da Türkçe virgüllü ("1.234,5"); boş → null.</summary>
     private object? SayiOku(string metin, bool tam)

@@ -51,7 +51,7 @@ internal sealed class ListeGorunumu
         {
             _app.SanallariDoldur(_varlik, k);
             var hucreler = alanlar.Select(a => (object?)_app.Goster(_varlik, a.Ad, k[a.Ad])).ToArray();
-            satirlar.Add(new Satir(k.Id, hucreler, Kucuk(string.Join(" ", hucreler)), renk?.Invoke(k, _app)));
+            satirlar.Add(new Satir(k.Id, hucreler, Tr.TrKucuk(string.Join(" ", hucreler)), renk?.Invoke(k, _app)));
         }
 
         var sutunlar = alanlar.Select(a => a.Tur is "para" or "tam" or "ondalik"
@@ -63,12 +63,12 @@ internal sealed class ListeGorunumu
 
         void Doldur()
         {
-            var aranan = Kucuk(_ara.Trim());
+            var aranan = Tr.TrKucuk(_ara.Trim());
             var bulunan = aranan.Length == 0 ? satirlar : satirlar.Where(s => s.Arama.Contains(aranan, StringComparison.Ordinal)).ToList();
             var gosterilen = bulunan.Take(EnFazla).ToList();
             tabloKabi.Content = Ui.Kart(Ui.Tablo(sutunlar, gosterilen.Select(s => s.Hucreler),
                 acKayitId: i => _ana.KayitAc(_varlik, gosterilen[i].Id),
-                bosMetin: aranan.Length > 0 ? "Aramaya uyan kayıt yok." : "Henüz " + Kucuk(t.Etiket) + " kaydı yok.",
+                bosMetin: aranan.Length > 0 ? "Aramaya uyan kayıt yok." : "Henüz " + Tr.TrKucuk(t.Etiket) + " kaydı yok.",
                 satirRengi: i => gosterilen[i].Renk));
             sayac.Text = (bulunan.Count == satirlar.Count ? satirlar.Count + " kayıt" : bulunan.Count + " / " + satirlar.Count + " kayıt")
                 + (bulunan.Count > EnFazla ? " · ilk " + EnFazla + " gösteriliyor, aramayı daraltın" : string.Empty);
@@ -91,11 +91,8 @@ internal sealed class ListeGorunumu
         }
 
         var araclar = _app.Kimlik.Izin(_varlik, "yaz")
-            ? Ui.Buton("Yeni " + Kucuk(t.Etiket), "ana", null, () => _ana.KayitAc(_varlik, 0, _filtre))
+            ? Ui.Buton("Yeni " + Tr.TrKucuk(t.Etiket), "ana", null, () => _ana.KayitAc(_varlik, 0, _filtre))
             : null;
         return new Gorunum(t.Cogul, Ui.Dikey(14, suzgec, Ui.Yatay(12, ara, sayac), tabloKabi), null, araclar);
     }
-
-    /// <summary>Türkçe küçük harf (İ → i, I → ı).</summary>
-    internal static string Kucuk(string metin) => metin.ToLower(Tema.Turkce);
 }

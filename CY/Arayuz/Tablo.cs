@@ -41,7 +41,6 @@ public sealed class TabloGorunumu : UserControl
     private readonly Grid _izgara = new() { SnapsToDevicePixels = true };
     private readonly List<Border> _zeminler = new();
     private readonly List<string?> _zeminAnahtarlari = new();
-    private readonly Action<int>? _acKayitId;
     private const int IlkVeriSatiri = 1;
     private int _ustteki = -1;
     private int _basilan = -1;
@@ -49,7 +48,6 @@ public sealed class TabloGorunumu : UserControl
     internal TabloGorunumu(IReadOnlyList<TabloSutunu> sutunlar, IReadOnlyList<object?[]> satirlar, IReadOnlyList<object?>? dipnot,
         Action<int>? acKayitId, string? bosMetin, bool kompakt, Func<int, string?>? satirRengi, bool seritli)
     {
-        _acKayitId = acKayitId;
         int sutunSayisi = Math.Max(1, sutunlar.Count);
         double dikey = kompakt ? 6 : 9;
 
@@ -132,7 +130,7 @@ public sealed class TabloGorunumu : UserControl
             }
         }
 
-        if (_acKayitId != null)
+        if (acKayitId != null)
         {
             _izgara.MouseMove += (_, e) => UstuIsaretle(SatirBul(e.GetPosition(_izgara).Y));
             _izgara.MouseLeave += (_, _) => UstuIsaretle(-1);
@@ -146,7 +144,7 @@ public sealed class TabloGorunumu : UserControl
                 _basilan = -1;
                 if (!ayniSatir || e.Handled) return;
                 e.Handled = true;
-                _acKayitId(i);
+                acKayitId(i);
             };
         }
 

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using CY.Veri;
 
 namespace CY.Arayuz;
 
@@ -125,25 +126,8 @@ public static class Tema
 
     // ---------------- yardımcılar ----------------
 
-    private static string Sadelestir(string? ad)
-    {
-        if (string.IsNullOrWhiteSpace(ad)) return string.Empty;
-        var sb = new System.Text.StringBuilder(ad.Length);
-        foreach (char c in ad.Trim())
-        {
-            sb.Append(c switch
-            {
-                'ı' or 'I' or 'İ' => 'i',
-                'ş' or 'Ş' => 's',
-                'ğ' or 'Ğ' => 'g',
-                'ü' or 'Ü' => 'u',
-                'ö' or 'Ö' => 'o',
-                'ç' or 'Ç' => 'c',
-                _ => char.ToLowerInvariant(c),
-            });
-        }
-        return sb.ToString();
-    }
+    /// <summary>Renk ya da tür adının ASCII küçük harfli biçimi ("Kırmızı" → "kirmizi").</summary>
+    private static string Sadelestir(string? ad) => Tr.KisaAdYap(ad ?? string.Empty, string.Empty);
 
     private static Color? RenkCoz(string? metin)
     {

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
+using CY.Veri;
 
 namespace CY.Arayuz;
 
@@ -116,43 +117,13 @@ public static class Ui
     }
 
     /// <summary>Küçük, silik açıklama metni (bilgi simgesiyle).</summary>
-    public static FrameworkElement Ipucu(string metin)
-    {
-        var izgara = new Grid();
-        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        FrameworkElement? simge = Simgeler.Olustur("bilgi", 14);
-        if (simge != null)
-        {
-            simge.Margin = new Thickness(0, 1, 8, 0);
-            simge.VerticalAlignment = VerticalAlignment.Top;
-            simge.SetResourceReference(TextElement.ForegroundProperty, "MutedBrush");
-            izgara.Children.Add(simge);
-        }
-        TextBlock yazi = Yazi(metin, soluk: true, boyut: 12);
-        Grid.SetColumn(yazi, 1);
-        izgara.Children.Add(yazi);
-        return izgara;
-    }
+    public static FrameworkElement Ipucu(string metin) => UiParca.SimgeliYazi("bilgi", 14, 8, "MutedBrush", Yazi(metin, soluk: true, boyut: 12));
 
     /// <summary>Satır içi uyarı kutusu. tur: bilgi, uyari, hata (bilinmeyen → bilgi).</summary>
     public static Border Uyari(string metin, string tur = "bilgi")
     {
         var (koyu, acik, simgeAdi) = Tema.UyariAnahtarlari(tur);
-        var izgara = new Grid();
-        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        FrameworkElement? simge = Simgeler.Olustur(simgeAdi, 16);
-        if (simge != null)
-        {
-            simge.Margin = new Thickness(0, 1, 10, 0);
-            simge.VerticalAlignment = VerticalAlignment.Top;
-            simge.SetResourceReference(TextElement.ForegroundProperty, koyu);
-            izgara.Children.Add(simge);
-        }
-        TextBlock yazi = Yazi(metin);
-        Grid.SetColumn(yazi, 1);
-        izgara.Children.Add(yazi);
+        var izgara = UiParca.SimgeliYazi(simgeAdi, 16, 10, koyu, Yazi(metin));
         var kutu = new Border { Child = izgara, CornerRadius = new CornerRadius(6), Padding = new Thickness(12, 9, 12, 9) };
         kutu.SetResourceReference(Border.BackgroundProperty, acik);
         return kutu;
@@ -450,6 +421,25 @@ internal static class UiParca
         return yigin;
     }
 
+    /// <summary>Solda üste yaslı simge (bilinmiyorsa yok), sağda kalan genişliği dolduran yazı.</summary>
+    internal static Grid SimgeliYazi(string simgeAdi, double boyut, double ara, string renkAnahtari, TextBlock yazi)
+    {
+        var izgara = new Grid();
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        FrameworkElement? simge = Simgeler.Olustur(simgeAdi, boyut);
+        if (simge != null)
+        {
+            simge.Margin = new Thickness(0, 1, ara, 0);
+            simge.VerticalAlignment = VerticalAlignment.Top;
+            simge.SetResourceReference(TextElement.ForegroundProperty, renkAnahtari);
+            izgara.Children.Add(simge);
+        }
+        Grid.SetColumn(yazi, 1);
+        izgara.Children.Add(yazi);
+        return izgara;
+    }
+
     /// <summary>Düğme içeriği: simge + yazı (simge bilinmiyorsa yalnız yazı).</summary>
     internal static object DugmeIcerigi(string metin, string? ikon)
     {
@@ -488,7 +478,7 @@ internal static class UiParca
 
     internal static string SayiYaz(double d, string? bicim) => bicim switch
     {
-        "para" => d.ToString("N2", Tema.Turkce) + " ₺",
+        "para" => Tr.ParaBicim(d, "₺"),
         "yuzde" => "%" + d.ToString("0.#", Tema.Turkce),
         _ => d.ToString(Math.Abs(d % 1) < 1e-9 ? "N0" : "N1", Tema.Turkce),
     };

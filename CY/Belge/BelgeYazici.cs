@@ -1,10 +1,10 @@
-using System.Globalization;
 using System.IO;
 using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.DocumentObjectModel.Tables;
 using MigraDocCore.Rendering;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf;
+using CY.Veri;
 
 namespace CY.Belge;
 
@@ -117,7 +117,7 @@ public sealed class BelgeYazici
 
         var sag = new List<string>();
         if (!string.IsNullOrWhiteSpace(no)) sag.Add("No: **" + no + "**");
-        if (tarih != null) sag.Add("Tarih: **" + tarih.Value.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) + "**");
+        if (tarih != null) sag.Add("Tarih: **" + Tr.TarihBicim(tarih.Value) + "**");
         double sagGen = sag.Count == 0 ? 0 : Math.Min(_genislik * 0.4, sag.Max(s => Olc(s, TabloPunto)) + 2 * Pay + 4);
 
         var t = YeniTablo(sag.Count == 0 ? new[] { _genislik } : new[] { _genislik - sagGen, sagGen });
@@ -186,7 +186,6 @@ public sealed class BelgeYazici
             c.Borders.Bottom.Width = 0.5;
             c.Borders.Bottom.Color = Cizgi;
         }
-        _sonTablo = son;
     }
 
     /// <summary>Etiket / değer tablosu; boş değer "—" olarak yazılır.</summary>
@@ -225,14 +224,12 @@ public sealed class BelgeYazici
         Ara();
         double etiket = satirlar.Max(s => Olc(s.Etiket ?? string.Empty, TabloPunto, true)) + 2 * Pay + 8;
         double deger = satirlar.Max(s => Olc(s.Deger ?? string.Empty, TabloPunto, true)) + 2 * Pay + 4;
-        double blok = Math.Max(Math.Max(etiket + deger, _toplamBlok), Math.Min(_genislik, Unit.FromCentimeter(7.5).Point));
-        if (blok > _genislik)
-        {
-            etiket *= _genislik / blok;
-            deger *= _genislik / blok;
-            blok = _genislik;
-        }
-        else etiket = blok - deger;
+        // Boş sol sütun en az kendi iç boşluğu kadar kalır (yoksa etiket tutarın üstüne taşar). Blok sığmıyorsa
+        // tutar doğal genişliğinde kalır (en çok bloğun yarısı), etiket sarılır.
+        double enGenis = _genislik - 2 * Pay;
+        double blok = Math.Min(Math.Max(Math.Max(etiket + deger, _toplamBlok), Unit.FromCentimeter(7.5).Point), enGenis);
+        if (etiket + deger > blok) deger = Math.Min(deger, blok / 2);
+        etiket = blok - deger;
         _toplamBlok = blok;
         var t = YeniTablo(_genislik - blok, etiket, deger);
         int ilk = t.Rows.Count;
