@@ -7,8 +7,8 @@ namespace MusavirMasa;
 /// <summary>
 /// Başlangıç kataloğu: beyan türleri (kod ve ad Mm.BeyanKodlari'ndan, süre kuralları VUK ve ilgili
 /// kanunlara göre) ve aylık belge paketinin belge türleri. Her açılışta ve her davranış testinin
-/// başında çalışır; yalnız eksik satırları ekler (beyan türü koda, belge türü ada göre aranır), var
-/// olan ve kullanıcının değiştirdiği satırlara dokunmaz.
+/// başında çalışır; ama bir tabloya yalnız o tablo boşken ekler, yani her veri klasörüne bir kez. Büronun
+/// değiştirdiği, yeniden adlandırdığı ya da sildiği satırlar sonraki açılışta geri gelmez.
 /// </summary>
 public static class MmKatalog
 {
@@ -51,7 +51,7 @@ public static class MmKatalog
         new(80, "Kasa fişleri ve gider pusulaları", null, false, false, null),
     };
 
-    /// <summary>Eksik katalog satırlarını sessiz kayıtla ekler; iki kez çalıştırmak bir şey eklemez.</summary>
+    /// <summary>Boş katalog tablolarını sessiz kayıtla doldurur; iki kez çalıştırmak bir şey eklemez.</summary>
     public static void Yukle(Uygulama app)
     {
         var sessiz = KaydetSecenek.SessizSecenek;
@@ -59,41 +59,45 @@ public static class MmKatalog
         {
             // Mm.BeyanKodlari is the list of codes and labels; a code without a rule here is left out
             // rather than seeded with a guessed deadline.
-            foreach (var (kod, ad) in Mm.BeyanKodlari)
+            if (app.Say("beyan_turu") == 0)
             {
-                if (!BeyanKurallari.TryGetValue(kod, out var k)) continue;
-                if (app.Say("beyan_turu", new Kosul { ["kod"] = kod }) > 0) continue;
-                app.Kaydet("beyan_turu", new Kayit
+                foreach (var (kod, ad) in Mm.BeyanKodlari)
                 {
-                    ["kod"] = kod,
-                    ["ad"] = ad,
-                    ["periyot"] = k.Periyot,
-                    ["ay_ofset"] = k.AyOfset,
-                    ["gun"] = k.Gun,
-                    ["yillik_ay"] = k.YillikAy,
-                    ["donem_aylari"] = k.DonemAylari,
-                    ["odeme_var"] = k.OdemeVar ? 1 : 0,
-                    ["belge_gerekli"] = k.BelgeGerekli ? 1 : 0,
-                    ["sira"] = k.Sira,
-                    ["aktif"] = 1,
-                    ["varsayilan_atama"] = "mukellef_sorumlusu",
-                    ["sabit_kullanici"] = null,
-                }, secenek: sessiz);
+                    if (!BeyanKurallari.TryGetValue(kod, out var k)) continue;
+                    app.Kaydet("beyan_turu", new Kayit
+                    {
+                        ["kod"] = kod,
+                        ["ad"] = ad,
+                        ["periyot"] = k.Periyot,
+                        ["ay_ofset"] = k.AyOfset,
+                        ["gun"] = k.Gun,
+                        ["yillik_ay"] = k.YillikAy,
+                        ["donem_aylari"] = k.DonemAylari,
+                        ["odeme_var"] = k.OdemeVar ? 1 : 0,
+                        ["belge_gerekli"] = k.BelgeGerekli ? 1 : 0,
+                        ["sira"] = k.Sira,
+                        ["aktif"] = 1,
+                        ["varsayilan_atama"] = "mukellef_sorumlusu",
+                        ["sabit_kullanici"] = null,
+                    }, secenek: sessiz);
+                }
             }
 
-            foreach (var b in BelgeTurleri)
+            if (app.Say("belge_turu") == 0)
             {
-                if (app.Say("belge_turu", new Kosul { ["ad"] = b.Ad }) > 0) continue;
-                app.Kaydet("belge_turu", new Kayit
+                foreach (var b in BelgeTurleri)
                 {
-                    ["ad"] = b.Ad,
-                    ["aciklama"] = b.Aciklama,
-                    ["uygulanan_turler"] = b.UygulananTurler,
-                    ["sadece_calisan_varsa"] = b.SadeceCalisanVarsa ? 1 : 0,
-                    ["varsayilan_zorunlu"] = b.VarsayilanZorunlu ? 1 : 0,
-                    ["sira"] = b.Sira,
-                    ["aktif"] = 1,
-                }, secenek: sessiz);
+                    app.Kaydet("belge_turu", new Kayit
+                    {
+                        ["ad"] = b.Ad,
+                        ["aciklama"] = b.Aciklama,
+                        ["uygulanan_turler"] = b.UygulananTurler,
+                        ["sadece_calisan_varsa"] = b.SadeceCalisanVarsa ? 1 : 0,
+                        ["varsayilan_zorunlu"] = b.VarsayilanZorunlu ? 1 : 0,
+                        ["sira"] = b.Sira,
+                        ["aktif"] = 1,
+                    }, secenek: sessiz);
+                }
             }
         });
     }

@@ -49,10 +49,11 @@ internal sealed class AnaPencere : Window
         _sektor = sektor;
         var firma = app.Ayar("firma_adi", string.Empty) ?? string.Empty;
         Title = sektor.Marka.Ad + (firma.Length > 0 ? " · " + firma : string.Empty);
-        Width = 1360;
-        Height = 860;
-        MinWidth = 1000;
-        MinHeight = 620;
+        var alan = SystemParameters.WorkArea;
+        Width = Math.Min(1360, alan.Width);
+        Height = Math.Min(860, alan.Height);
+        MinWidth = Math.Min(1000, Width);
+        MinHeight = Math.Min(620, Height);
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         SetResourceReference(BackgroundProperty, "BackgroundBrush");
 
@@ -327,9 +328,11 @@ internal sealed class AnaPencere : Window
         foreach (var kod in _app.Davranis.Raporlar.Keys)
             MenuOgesi("rapor:" + kod, Baslik(_app.Tanim.Raporlar, kod), "fis", () => SayfaAc(kod, new Dictionary<string, string>(), true, false));
         MenuBolumu("Yönetim");
-        MenuOgesi("ayarlar", "Ayarlar", "bilgi", () => Git("ayarlar", "ayarlar", () => AyarlarGorunumu.Olustur(_app, _sektor, Bildir), false));
-        if (k.Yonetici || k.RolIzinli())
+        if (k.RolIzinli(_app.Tanim.Roller.Values.Where(r => r.Yonetim).Select(r => r.Ad).ToArray()))
+        {
+            MenuOgesi("ayarlar", "Ayarlar", "bilgi", () => Git("ayarlar", "ayarlar", () => AyarlarGorunumu.Olustur(_app, _sektor, Bildir), false));
             MenuOgesi("kullanicilar", "Kullanıcılar", "kilit", () => Git("kullanicilar", "kullanicilar", () => KullanicilarGorunumu.Olustur(_app, Bildir, Yenile), false));
+        }
         MenuOgesi("testler", "Davranış testleri", "onay", () => Git("testler", "testler", () => TestlerGorunumu.Olustur(_app, _sektor), false));
     }
 

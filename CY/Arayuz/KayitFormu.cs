@@ -8,7 +8,7 @@ using CY.Veri;
 namespace CY.Arayuz;
 
 /// <summary>
-/// Bir kaydın ayrıntı ve düzenleme ekranı: alan düzenleyicileri, kalem tablosu, kaydet ve sil, altında
+/// Bir kaydın ayrıntı ve düzenleme ekranı: alan düzenleyicileri, salt okunur sanal alanlar, kalem tablosu, kaydet ve sil, altında
 /// davranışın ayrıntı bölümleri ve kayda uygun belgeler. Yazma izni yoksa salt okunurdur.
 /// </summary>
 internal sealed class KayitFormu
@@ -49,7 +49,11 @@ internal sealed class KayitFormu
         var editorler = t.Alanlar.Values.Where(a => !a.Gizli)
             .Select(a => AlanEditoru.Olustur(_app, a, kayit[a.Ad], _varlik, !yazabilir || a.Hesaplanan, _ana.Bildir, ipucu: a.Aciklama))
             .ToList();
-        var govde = Ui.Dikey(16, Ui.Kart(AlanEditoru.Duzen(editorler)));
+        var dolu = _id > 0 ? _app.SanallariDoldur(_varlik, kayit.Kopya()) : kayit;
+        var sanallar = _id > 0
+            ? t.Sanallar.Values.Select(a => AlanEditoru.Olustur(_app, a, dolu[a.Ad], _varlik, true, _ana.Bildir))
+            : Enumerable.Empty<AlanEditoru>();
+        var govde = Ui.Dikey(16, Ui.Kart(AlanEditoru.Duzen(editorler.Concat(sanallar))));
 
         KalemTablosu? kalemler = null;
         if (t.Kalem != null)
@@ -60,7 +64,6 @@ internal sealed class KayitFormu
 
         if (_id > 0)
         {
-            var dolu = _app.SanallariDoldur(_varlik, kayit.Kopya());
             if (_app.Davranis.DetayEkleri.TryGetValue(_varlik, out var ekler))
                 foreach (var ek in ekler)
                 {

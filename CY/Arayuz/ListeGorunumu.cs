@@ -5,7 +5,7 @@ using CY.Veri;
 namespace CY.Arayuz;
 
 /// <summary>
-/// Bir varlığın liste ekranı: tanımdaki liste sütunları, rol koşullu ve süzgeçli kayıtlar (yeniden eskiye),
+/// Bir varlığın liste ekranı: tanımdaki liste sütunları ve ardından sanal alanlar, rol koşullu ve süzgeçli kayıtlar (yeniden eskiye),
 /// satır renkleri, metin araması; satıra tıklanınca kayıt açılır.
 /// </summary>
 internal sealed class ListeGorunumu
@@ -41,7 +41,7 @@ internal sealed class ListeGorunumu
     public Gorunum Olustur()
     {
         var t = _app.Varlik(_varlik);
-        var alanlar = Sutunlar(t);
+        var alanlar = Sutunlar(t).Concat(t.Sanallar.Values).ToList();
         var kosul = new Kosul();
         if (_filtre != null)
             foreach (var (alan, deger) in _filtre) kosul[alan] = deger;

@@ -19,7 +19,8 @@ public sealed class Tanim
         foreach (var (ad, dugum) in Nesne(tanim["roller"]))
             Roller[ad] = new RolTanim(ad, Metin(dugum?["etiket"]) ?? ad,
                 Nesne(dugum?["izinler"]).ToDictionary(x => x.Key, x => (IReadOnlyList<string>)(Metin(x.Value) ?? string.Empty)
-                    .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.Ordinal));
+                    .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.Ordinal),
+                Cevir.Bool(Deger(dugum?["yonetim"])));
         Sayfalar = Sozluk(tanim["sayfalar"]);
         Raporlar = Sozluk(tanim["raporlar"]);
         Panolar = Sozluk(tanim["panolar"]);
@@ -62,7 +63,8 @@ public sealed class Tanim
     }
 }
 
-public sealed record RolTanim(string Ad, string Etiket, IReadOnlyDictionary<string, IReadOnlyList<string>> Izinler);
+/// <summary>Rol; Yonetim: büroyu yöneten rol (yönetici gibi Ayarlar ve Kullanıcılar ekranlarını görür).</summary>
+public sealed record RolTanim(string Ad, string Etiket, IReadOnlyDictionary<string, IReadOnlyList<string>> Izinler, bool Yonetim);
 
 public sealed record BelgeTanim(string Kod, string Baslik, string Varlik);
 
@@ -81,6 +83,10 @@ public sealed class VarlikTanim
         foreach (var (alan, tanim) in Tanim.Nesne(dugum["alanlar"]))
             alanlar[alan] = new AlanTanim(alan, tanim!);
         Alanlar = alanlar;
+        var sanallar = new OrderedDictionary<string, AlanTanim>(StringComparer.Ordinal);
+        foreach (var (alan, tanim) in Tanim.Nesne(dugum["sanal"]))
+            sanallar[alan] = new AlanTanim(alan, tanim!);
+        Sanallar = sanallar;
         if (ust == null && dugum["kalem"] is JsonObject kalem) Kalem = new VarlikTanim(Ad, kalem, this);
     }
 
@@ -97,6 +103,9 @@ public sealed class VarlikTanim
     public string? Simge { get; }
 
     public IReadOnlyDictionary<string, AlanTanim> Alanlar { get; }
+
+    /// <summary>Davranışın hesapladığı sanal alanların (Davranis.Sanal) etiketi ve türü; tabloda sütunları yoktur.</summary>
+    public IReadOnlyDictionary<string, AlanTanim> Sanallar { get; }
 
     /// <summary>Kalem (satır) tablosu; yoksa null.</summary>
     public VarlikTanim? Kalem { get; }

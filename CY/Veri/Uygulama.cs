@@ -122,7 +122,8 @@ public sealed class Uygulama : IDisposable
     /// <summary>Alan değerinin ekranda görünen metni: seçenek etiketi, dosya adı, tarih, tutar…</summary>
     public string Goster(string varlik, string alan, object? deger)
     {
-        var a = Varlik(varlik).Alan(alan);
+        var t = Varlik(varlik);
+        var a = t.Alan(alan) ?? t.Sanallar.GetValueOrDefault(alan);
         var metin = Cevir.Metin(deger);
         if (a == null || metin.Length == 0) return metin;
         return a.Tur switch

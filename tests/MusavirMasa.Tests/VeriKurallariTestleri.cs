@@ -154,6 +154,23 @@ public class VeriKurallariTestleri : IDisposable
         Assert.Empty(App.Kalemler("buro_fatura", f1));
         Assert.Equal("odendi", App.Bul("buro_fatura", f2)!.Metin("odeme_durumu"));
     }
+
+    [Fact]
+    public void Katalog_bir_kez_yuklenir_degistirilen_satir_geri_gelmez()
+    {
+        var belge = App.Listele("belge_turu", new Kosul { ["ad"] = "Satış faturaları" }).Single();
+        App.Kaydet("belge_turu", new Kayit { ["ad"] = "Satış ve iade faturaları" }, belge.Id, KaydetSecenek.SessizSecenek);
+        App.Sil("beyan_turu", App.Listele("beyan_turu", new Kosul { ["kod"] = "edefter" }).Single().Id);
+        int beyan = App.Say("beyan_turu"), belgeSayisi = App.Say("belge_turu");
+        App.Dispose();
+
+        using var yeniden = new MusavirMasaSektoru().Ac(_g.Klasor);
+        Assert.Equal(0, yeniden.Say("belge_turu", new Kosul { ["ad"] = "Satış faturaları" }));
+        Assert.Equal(0, yeniden.Say("beyan_turu", new Kosul { ["kod"] = "edefter" }));
+        Assert.Equal(beyan, yeniden.Say("beyan_turu"));
+        Assert.Equal(belgeSayisi, yeniden.Say("belge_turu"));
+    }
+
     [Fact]
     public void Dosya_medya_klasorune_kopyalanir_eposta_ayarsizken_gonderilmez()
     {
