@@ -70,7 +70,7 @@ internal static class AyarlarGorunumu
             var ipucu = string.Join(" ", new[]
             {
                 a.Aciklama,
-                a.Tur != "uzun_metin" && varsayilan.Length > 0 ? "Varsayılan: " + VarsayilanYaz(a, varsayilan) + "." : null,
+                a.Tur != "uzun_metin" && varsayilan.Length > 0 ? "Varsayılan: " + app.Goster(a, varsayilan) + "." : null,
             }.Where(x => !string.IsNullOrEmpty(x)));
             var e = AlanEditoru.Olustur(app, a, ilk, null, false, bildir, ipucu: ipucu);
             editorler.Add((anahtar, ilk, e));
@@ -107,15 +107,6 @@ internal static class AyarlarGorunumu
             return Cevir.Ondalik(ilk) == Cevir.Ondalik(yeni);
         return ilk == (yeni ?? string.Empty);
     }
-
-    private static string VarsayilanYaz(AlanTanim a, string deger) => a.Tur switch
-    {
-        "para" => Tr.ParaBicim(deger, "₺"),
-        "ondalik" => Tr.SayiKisa(deger, 4),
-        "bayrak" => Cevir.Bool(deger) ? "Evet" : "Hayır",
-        "secim" => a.Secenekler != null && a.Secenekler.TryGetValue(deger, out var etiket) ? etiket : deger,
-        _ => deger,
-    };
 
     private static void Dene(Action<string, string> bildir, Action islem)
     {

@@ -284,7 +284,7 @@ internal sealed class AlanEditoru
     public FrameworkElement Oge { get; private set; } = null!;
 
     /// <summary>
-    /// Düzenleyici kurar. varlik: görünen değer için (ayarlarda null); klasor: dosya alanının medya alt klasörü;
+    /// Düzenleyici kurar. varlik: dosya alanının medya alt klasörü (ayarlarda null: "ayar");
     /// etiketli false: tablo hücresi (etiketsiz, ipucusuz).
     /// </summary>
     public static AlanEditoru Olustur(Uygulama app, AlanTanim a, object? deger, string? varlik, bool saltOkunur,
@@ -294,7 +294,7 @@ internal sealed class AlanEditoru
         string? etiket = etiketli ? a.Etiket + (a.Zorunlu && !saltOkunur ? " *" : string.Empty) : null;
         var metin = Cevir.Metin(deger);
         FrameworkElement girdi = a.Tur == "dosya" ? e.Dosya(app, etiket, metin, varlik ?? "ayar", saltOkunur, bildir)
-            : saltOkunur ? SaltOkunurAlan(etiket, varlik != null ? app.Goster(varlik, a.Ad, deger) : metin)
+            : saltOkunur ? SaltOkunurAlan(etiket, app.Goster(a, deger))
             : e.Girdi(app, etiket, deger, metin);
         e.Oge = Ui.Dikey(4, girdi, etiketli && !string.IsNullOrEmpty(ipucu) ? Ui.Ipucu(ipucu) : null, e._hata);
         e.Oge.VerticalAlignment = VerticalAlignment.Top;

@@ -108,8 +108,6 @@ public sealed class Davranis
         return new TestSonucu(ad, hatalar.Count == 0, hatalar);
     }
 
-    public List<TestSonucu> TestleriCalistir(string tanimJson) => Testler.Keys.Select(ad => TestCalistir(ad, tanimJson)).ToList();
-
     private static List<T> Liste<T>(Dictionary<string, List<T>> sozluk, string anahtar) => Liste(sozluk, anahtar, () => new List<T>());
 
     private static T Liste<T>(Dictionary<string, T> sozluk, string anahtar, Func<T> yeni)

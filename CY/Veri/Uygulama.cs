@@ -119,11 +119,16 @@ public sealed class Uygulama : IDisposable
         return ad.Length > 0 ? ad : t.Etiket + " #" + kayit.Id.ToString(Inv);
     }
 
-    /// <summary>Alan değerinin ekranda görünen metni: seçenek etiketi, dosya adı, tarih, tutar…</summary>
+    /// <summary>Alan (ya da sanal alan) değerinin ekranda görünen metni: seçenek etiketi, dosya adı, tarih, tutar…</summary>
     public string Goster(string varlik, string alan, object? deger)
     {
         var t = Varlik(varlik);
-        var a = t.Alan(alan) ?? t.Sanallar.GetValueOrDefault(alan);
+        return Goster(t.Alan(alan) ?? t.Sanallar.GetValueOrDefault(alan), deger);
+    }
+
+    /// <summary>Değerin alan türüne göre görünen metni; alan null ya da değer boşsa düz metin.</summary>
+    public string Goster(AlanTanim? a, object? deger)
+    {
         var metin = Cevir.Metin(deger);
         if (a == null || metin.Length == 0) return metin;
         return a.Tur switch
