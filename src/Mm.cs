@@ -188,8 +188,8 @@ public static class Mm
     public static Kayit PaketTazele(Uygulama app, Kayit p)
     {
         var taze = PaketDurumu(p.Kopya(), app.Kalemler("belge_paketi", p.Id));
-        if (taze.Metin("durum") != p.Metin("durum") || taze.Tam("gecikme_gun") != p.Tam("gecikme_gun"))
-            app.Db.Guncelle("belge_paketi", new Kayit { ["durum"] = taze["durum"], ["gecikme_gun"] = taze["gecikme_gun"] }, p.Id);
+        if (taze.Metin("durum") != p.Metin("durum") || taze.Tam("gecikme_gun") != p.Tam("gecikme_gun") || taze.Tam("tamamlanma_yuzde") != p.Tam("tamamlanma_yuzde"))
+            app.Db.Guncelle("belge_paketi", new Kayit { ["durum"] = taze["durum"], ["gecikme_gun"] = taze["gecikme_gun"], ["tamamlanma_yuzde"] = taze["tamamlanma_yuzde"], ["tamamlanma_tarihi"] = taze["tamamlanma_tarihi"] }, p.Id);
         return taze;
     }
 

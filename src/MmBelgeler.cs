@@ -155,9 +155,9 @@ public static class MmBelgeler
         var satirlar = new List<IReadOnlyList<string>>();
         foreach (var t in odenmemis)
         {
-            // The total counts every listed row, paid ones from the fallback period included, and
-            // the amount-in-words note below uses that same sum.
-            toplam += t.Ondalik("tahakkuk_tutari");
+            // The total counts the listed rows that are not paid yet, and the amount-in-words note
+            // below uses that same sum.
+            if (t.Metin("durum") != "odendi") toplam += t.Ondalik("tahakkuk_tutari");
             // A missing payment due date falls back to the filing deadline, so the due column and
             // the overdue check still get a date.
             string vade = t.Bos("odeme_vadesi") ? t.Metin("gecerli_son_tarih") : t.Metin("odeme_vadesi");

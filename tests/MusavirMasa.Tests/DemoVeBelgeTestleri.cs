@@ -81,6 +81,12 @@ public class DemoVeBelgeTestleri : IClassFixture<DemoVerisi>
         Assert.Contains(Sikistir("Vergi ve SGK Ödeme Bildirimi"), metin);
         Assert.Contains(Sikistir(m.Metin("kod")), metin);
         Assert.Contains(Sikistir(Tr.ParaBicim(toplam, "₺")), metin);
+
+        // With everything paid the latest period is listed, but nothing is asked for again.
+        _app.Db.Sorgu("UPDATE `donem_is` SET `durum` = 'odendi' WHERE `mukellef_id` = ?", new object[] { m.Id });
+        metin = PdfMetni(Belgeler.PdfOlustur(_app, "odeme-bildirimi", "mukellef", m.Id));
+        Assert.Contains("Ödendi", metin);
+        Assert.Contains(Sikistir("Yalnız sıfır Türk lirası."), metin);
     }
 
     private static string PdfMetni(string yol)
