@@ -162,9 +162,9 @@ public static class Mm
         p["donem"] = donem;
 
         // The duplicate check excludes the record itself when editing.
-        var var = app.Db.Deger("SELECT `id` FROM `belge_paketi` WHERE `mukellef_id` = ? AND `donem` = ?" + (eski != null ? " AND `id` <> ?" : string.Empty),
+        var mevcut = app.Db.Deger("SELECT `id` FROM `belge_paketi` WHERE `mukellef_id` = ? AND `donem` = ?" + (eski != null ? " AND `id` <> ?" : string.Empty),
             eski != null ? new object[] { m.Id, donem, eski.Id } : new object[] { m.Id, donem });
-        if (Cevir.Bool(var)) throw new Hata($"Bu mükellefin {DonemEtiket(donem)} belge paketi zaten var.");
+        if (Cevir.Bool(mevcut)) throw new Hata($"Bu mükellefin {DonemEtiket(donem)} belge paketi zaten var.");
 
         // The deadline is rederived when the period or client changes, or when it is empty;
         // otherwise a manual deadline is kept.
@@ -333,10 +333,10 @@ public static class Mm
             {
                 // A call without jobs still produces a message, with an empty list and a total of
                 // 0.
-                var brut = ek.Isler ?? Array.Empty<Kayit>();
+                var isler = ek.Isler ?? Array.Empty<Kayit>();
                 var liste = new List<string>();
                 decimal toplam = 0;
-                foreach (var k in brut)
+                foreach (var k in isler)
                 {
                     toplam += k.Ondalik("tahakkuk_tutari");
                     // When no payment due date is set, the effective filing deadline is shown
@@ -529,48 +529,48 @@ public static class Mm
         var faturalar = app.Db.Satirlar("SELECT `id`, `net_tahsil`, `esmm_durum` FROM `buro_fatura` WHERE `mukellef_id` = ? ORDER BY `duzenleme_tarihi` ASC, `id` ASC", new object[] { mukellefId });
         // OrderedDictionary keeps the query order (oldest invoice first). The spreading loop below
         // depends on that order to fill the oldest open invoices first.
-        var kalemler = new OrderedDictionary<long, decimal>();
+        var odenenler = new OrderedDictionary<long, decimal>();
         var hedef = new Dictionary<long, decimal>();
         foreach (var f in faturalar)
         {
             // Cancelled invoices take no part in allocation. Payments linked to them fall into the
             // unlinked pool, and the final loop resets them to zero paid.
             if (f.Metin("esmm_durum") == "iptal") continue;
-            kalemler[f.Id] = 0m;
+            odenenler[f.Id] = 0m;
             hedef[f.Id] = Yuvarla(f.Ondalik("net_tahsil"), 2);
         }
         decimal kaynak = 0;
         foreach (var t in app.Db.Satirlar("SELECT `tutar`, `buro_fatura_id` FROM `tahsilat` WHERE `mukellef_id` = ? ORDER BY `tarih` ASC, `id` ASC", new object[] { mukellefId }))
         {
             var fid = t.Tam("buro_fatura_id");
-            if (fid != 0 && kalemler.ContainsKey(fid)) kalemler[fid] += t.Ondalik("tutar");
+            if (fid != 0 && odenenler.ContainsKey(fid)) odenenler[fid] += t.Ondalik("tutar");
             else kaynak += t.Ondalik("tutar");
         }
         // A payment above its own invoice's net amount is capped there, and the excess joins the
         // pool. Example: invoice A is 100 and B is 100; 150 is linked to A and 30 is unlinked. A
         // ends at 100, the pool holds 80, and B becomes 80 (kismi).
-        foreach (var id in kalemler.Keys.ToList())
+        foreach (var id in odenenler.Keys.ToList())
         {
-            if (kalemler[id] <= hedef[id]) continue;
-            kaynak += kalemler[id] - hedef[id];
-            kalemler[id] = hedef[id];
+            if (odenenler[id] <= hedef[id]) continue;
+            kaynak += odenenler[id] - hedef[id];
+            odenenler[id] = hedef[id];
         }
-        foreach (var id in kalemler.Keys.ToList())
+        foreach (var id in odenenler.Keys.ToList())
         {
-            var acik = hedef[id] - kalemler[id];
+            var acik = hedef[id] - odenenler[id];
             // The 0.004 thresholds ignore sub-cent remainders, so fractional leftovers never mark
             // an invoice partly paid.
             if (acik > 0.004m && kaynak > 0.004m)
             {
                 var dagit = Math.Min(acik, kaynak);
-                kalemler[id] += dagit;
+                odenenler[id] += dagit;
                 kaynak -= dagit;
             }
         }
         foreach (var f in faturalar)
         {
             var fid = f.Id;
-            if (!kalemler.TryGetValue(fid, out var odenenDeger))
+            if (!odenenler.TryGetValue(fid, out var odenenDeger))
             {
                 app.Db.Guncelle("buro_fatura", new Kayit { ["odenen"] = 0, ["kalan"] = 0, ["odeme_durumu"] = "acik" }, fid);
                 continue;
@@ -1122,9 +1122,9 @@ public static class Mm
         if (donem == null) throw new Hata($"Seçilen dönem \"{b.Metin("ad")}\" beyanının periyoduna uymuyor; aylık beyanlarda ay seçin.");
         k["donem"] = donem;
         var varSql = "SELECT `id` FROM `donem_is` WHERE `mukellef_id` = ? AND `beyan_turu_id` = ? AND `donem` = ?";
-        var varA = new List<object> { k.Tam("mukellef_id"), b.Id, donem };
-        if (eski != null) { varSql += " AND `id` <> ?"; varA.Add(eski.Id); }
-        if (Cevir.Bool(app.Db.Deger(varSql, varA.ToArray())))
+        var varParametreler = new List<object> { k.Tam("mukellef_id"), b.Id, donem };
+        if (eski != null) { varSql += " AND `id` <> ?"; varParametreler.Add(eski.Id); }
+        if (Cevir.Bool(app.Db.Deger(varSql, varParametreler.ToArray())))
             throw new Hata("Bu mükellefin " + DonemEtiket(donem) + " dönemi için \"" + b.Metin("ad") + "\" işi zaten açılmış.");
         // The deadline is recomputed only when the job is new, its declaration or period changed,
         // or it is empty. A manual deadline survives other edits.
@@ -1240,7 +1240,7 @@ public static class Mm
         return metin.Length <= 10 ? metin : metin[..10];
     }
 
-    public static int PhpInt(string? s)
+    public static int BastakiSayi(string? s)
     {
         // Reads only the leading integer: " 12abc" gives 12. No digits, or a value out of int
         // range, gives 0.
@@ -1416,8 +1416,8 @@ public static class Mm
         if (periyot == "uc_aylik")
         {
             // Quarterly declarations open only in the listed months, which default to 3,6,9,12.
-            // Entries that do not parse to a number (PhpInt gives 0) are dropped.
-            var aylar = (beyan.Bos("donem_aylari") ? "3,6,9,12" : beyan.Metin("donem_aylari")).Split(',').Select(PhpInt).Where(x => x != 0).ToList();
+            // Entries that do not parse to a number (BastakiSayi gives 0) are dropped.
+            var aylar = (beyan.Bos("donem_aylari") ? "3,6,9,12" : beyan.Metin("donem_aylari")).Split(',').Select(BastakiSayi).Where(x => x != 0).ToList();
             return aylar.Contains(d.Ay) ? d.Yil.ToString(Inv) + "-Q" + ((int)Math.Ceiling(d.Ay / 3d)).ToString(Inv) : null;
         }
         var yillikAy = beyan.Tam("yillik_ay");
