@@ -197,7 +197,7 @@ public static class Mm
     {
         var liste = new List<string>();
         foreach (var s in app.Kalemler("belge_paketi", paketId))
-            if (((s["kalem_durum"] == null ? "eksik" : s.Metin("kalem_durum"))) == "eksik")
+            if ((s["kalem_durum"] == null ? "eksik" : s.Metin("kalem_durum")) == "eksik")
                 liste.Add(app.GorunumAdi("belge_turu", s.Tam("belge_turu_id")) + (s.Bos("zorunlu") ? " (isteğe bağlı)" : string.Empty));
         return liste;
     }
@@ -274,7 +274,7 @@ public static class Mm
                 if (m != null)
                 {
                     if (adim == "eskalasyon")
-                        app.Kaydet("gorev", new Kayit { ["baslik"] = "Eksik belge eskalasyonu: " + (m.Bos("kisa_ad") ? m.Metin("unvan") : m.Metin("kisa_ad")) + " · " + DonemEtiket(guncel.Metin("donem")), ["mukellef_id"] = m.Id, ["tur"] = "eksik_belge_takip", ["atanan"] = !guncel.Bos("sorumlu") ? guncel["sorumlu"] : (m.Bos("sorumlu") ? null : m["sorumlu"]), ["son_tarih"] = Tr.Bugun(), ["oncelik"] = "acil", ["durum"] = "acik", ["aciklama"] = "İki hatırlatmaya rağmen eksik: " + string.Join(", ", EksikBelgeler(app, guncel.Id)) + ". Mükellefi telefonla arayın." }, null, null, CY.Veri.KaydetSecenek.SessizSecenek);
+                        app.Kaydet("gorev", new Kayit { ["baslik"] = "Eksik belge eskalasyonu: " + (m.Bos("kisa_ad") ? m.Metin("unvan") : m.Metin("kisa_ad")) + " · " + DonemEtiket(guncel.Metin("donem")), ["mukellef_id"] = m.Id, ["tur"] = "eksik_belge_takip", ["atanan"] = !guncel.Bos("sorumlu") ? guncel["sorumlu"] : (m.Bos("sorumlu") ? null : m["sorumlu"]), ["son_tarih"] = Tr.Bugun(), ["oncelik"] = "acil", ["durum"] = "acik", ["aciklama"] = "İki hatırlatmaya rağmen eksik: " + string.Join(", ", EksikBelgeler(app, guncel.Id)) + ". Mükellefi telefonla arayın." }, null, null, KaydetSecenek.SessizSecenek);
                     else
                     {
                         // WhatsApp is chosen whenever a phone number exists; e-mail is used only
@@ -393,7 +393,7 @@ public static class Mm
             ["mukellef_id"] = mukellefId, ["kanal"] = kanal, ["sablon"] = sablon, ["konu"] = mesaj.Konu,
             ["icerik"] = mesaj.Icerik, ["ilgili_varlik"] = ilgiliVarlik, ["ilgili_id"] = ilgiliId,
             ["durum"] = "kuyrukta", ["planlanan_zaman"] = Tr.Simdi(),
-        }, null, null, CY.Veri.KaydetSecenek.SessizSecenek);
+        }, null, null, KaydetSecenek.SessizSecenek);
     }
 
     /// <summary>wa.me URL'si; telefon null/boşsa null.</summary>
@@ -448,7 +448,7 @@ public static class Mm
         {
             // Electronic channels count as served five days after arrival; other channels are
             // served on the arrival date itself.
-            var teblig = (new[] { "e_tebligat", "uets" }.Contains(k.Metin("kanal"))) ? Tr.TarihEkle(k["ulasma_tarihi"], 5, "day") : Ilk10(k["ulasma_tarihi"]);
+            var teblig = new[] { "e_tebligat", "uets" }.Contains(k.Metin("kanal")) ? Tr.TarihEkle(k["ulasma_tarihi"], 5, "day") : Ilk10(k["ulasma_tarihi"]);
             k["teblig_tarihi"] = teblig;
             var sure = (int)k.Tam("yasal_sure_gun");
             // Only the reply deadline is moved to a business day; the service date is kept as
@@ -637,15 +637,15 @@ public static class Mm
         // it has a deadline.
         if (ay == 0 || g.Metin("durum") != "tamamlandi" || (eski != null && eski.Metin("durum") == "tamamlandi") || g.Bos("son_tarih")) return;
         var sonraki = Tr.TarihEkle(g["son_tarih"], ay, "month");
-        var mid = g.Bos("mukellef_id") ? null : (object?)g["mukellef_id"];
+        var mid = g.Bos("mukellef_id") ? null : g["mukellef_id"];
         // A task with the same title, client and next deadline blocks duplicate creation.
         if (app.Say("gorev", new Kosul { ["baslik"] = g["baslik"], ["mukellef_id"] = mid, ["son_tarih"] = sonraki }) > 0) return;
         app.Kaydet("gorev", new Kayit
         {
             ["baslik"] = g["baslik"], ["mukellef_id"] = mid, ["tur"] = g["tur"], ["atanan"] = g.Bos("atanan") ? null : g["atanan"],
-            ["baslangic"] = g.Bos("baslangic") ? null : (object)Tr.TarihEkle(g["baslangic"], ay, "month"), ["son_tarih"] = sonraki,
+            ["baslangic"] = g.Bos("baslangic") ? null : Tr.TarihEkle(g["baslangic"], ay, "month"), ["son_tarih"] = sonraki,
             ["oncelik"] = g["oncelik"], ["durum"] = "acik", ["ek_ucret"] = g["ek_ucret"], ["tekrar"] = g["tekrar"], ["aciklama"] = g["aciklama"],
-        }, null, null, CY.Veri.KaydetSecenek.SessizSecenek);
+        }, null, null, KaydetSecenek.SessizSecenek);
     }
 
     // ------------------------------------------------------------------
@@ -854,7 +854,7 @@ public static class Mm
                         {
                             ["mukellef_id"] = x.Mukellef.Id, ["beyan_turu_id"] = x.Beyan.Id, ["donem"] = x.Donem, ["atanan"] = x.Atanan,
                             ["durum"] = x.Beyan.Bos("belge_gerekli") ? "kayitta" : "belge_bekleniyor",
-                        }, null, null, CY.Veri.KaydetSecenek.SessizSecenek));
+                        }, null, null, KaydetSecenek.SessizSecenek));
                         sonuc.Is++;
                     }
                     catch (Hata h)
@@ -867,7 +867,7 @@ public static class Mm
                 {
                     // Packages with no document lines are not created.
                     if (p.Satirlar.Count == 0) continue;
-                    app.Kaydet("belge_paketi", new Kayit { ["mukellef_id"] = p.Mukellef.Id, ["donem"] = ay, ["sorumlu"] = p.Mukellef.Bos("sorumlu") ? null : p.Mukellef["sorumlu"] }, null, p.Satirlar, CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("belge_paketi", new Kayit { ["mukellef_id"] = p.Mukellef.Id, ["donem"] = ay, ["sorumlu"] = p.Mukellef.Bos("sorumlu") ? null : p.Mukellef["sorumlu"] }, null, p.Satirlar, KaydetSecenek.SessizSecenek);
                     sonuc.Paket++;
                 }
             if (secim.Faturalar)
@@ -878,7 +878,7 @@ public static class Mm
                         ["mukellef_id"] = f.Mukellef.Id, ["donem"] = ay, ["duzenleme_tarihi"] = faturaTarihi,
                         ["kdv_orani"] = app.SektorAyarOndalik("kdv_orani", 20m), ["stopaj_orani"] = app.SektorAyarOndalik("stopaj_orani", 20m),
                         ["esmm_durum"] = "taslak",
-                    }, null, f.Kalemler, CY.Veri.KaydetSecenek.SessizSecenek);
+                    }, null, f.Kalemler, KaydetSecenek.SessizSecenek);
                     sonuc.Fatura++;
                 }
         });
@@ -988,7 +988,7 @@ public static class Mm
                 // One message per client covers all of that client's jobs. It is linked to the
                 // first job only.
                 KuyrugaEkle(app, mid, "tahakkuk", MesajMetni(app, "tahakkuk", m, new MesajEki { Isler = liste }), "donem_is", liste[0].Id);
-                foreach (var s in liste) app.Kaydet("donem_is", new Kayit { ["durum"] = "tahakkuk_gonderildi", ["gonderim_zamani"] = Tr.Simdi() }, s.Id, null, CY.Veri.KaydetSecenek.SessizSecenek);
+                foreach (var s in liste) app.Kaydet("donem_is", new Kayit { ["durum"] = "tahakkuk_gonderildi", ["gonderim_zamani"] = Tr.Simdi() }, s.Id, null, KaydetSecenek.SessizSecenek);
                 n++;
             }
         });
@@ -1057,10 +1057,10 @@ public static class Mm
             app.Kaydet("gorev", new Kayit
             {
                 ["baslik"] = "e-Fatura geçişi: " + (m.Bos("kisa_ad") ? m.Metin("unvan") : m.Metin("kisa_ad")),
-                ["mukellef_id"] = mid, ["tur"] = "efatura_gecis", ["atanan"] = m.Bos("sorumlu") ? null : (object)m["sorumlu"],
+                ["mukellef_id"] = mid, ["tur"] = "efatura_gecis", ["atanan"] = m.Bos("sorumlu") ? null : m["sorumlu"],
                 ["son_tarih"] = Tr.TarihEkle(Tr.Bugun(), 30, "day"), ["oncelik"] = "yuksek", ["durum"] = "acik",
                 ["aciklama"] = "Yıllık hasılat e-Fatura eşiğini aştı (" + Tr.ParaBicim(m["yillik_hasilat"], "₺") + "). Geçiş tarihi ve entegratör başvurusu planlanmalı.",
-            }, null, null, CY.Veri.KaydetSecenek.SessizSecenek);
+            }, null, null, KaydetSecenek.SessizSecenek);
     }
 
     public static decimal Bakiye(Uygulama app, long mukellefId)
@@ -1181,7 +1181,7 @@ public static class Mm
         {
             foreach (var i in app.Listele("donem_is", new Kosul { ["beyan_turu_id"] = beyanId, ["donem"] = donem }, null))
             {
-                app.Kaydet("donem_is", new Kayit { ["uzatilmis_son_tarih"] = yeniTarih }, i.Id, null, CY.Veri.KaydetSecenek.SessizSecenek);
+                app.Kaydet("donem_is", new Kayit { ["uzatilmis_son_tarih"] = yeniTarih }, i.Id, null, KaydetSecenek.SessizSecenek);
                 n++;
             }
         });
