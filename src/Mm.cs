@@ -489,7 +489,7 @@ public static class Mm
         // Logs and messages only on the transition into a late request, so later edits do not
         // resend.
         if (k.Bos("gecikmeli_talep") || (eski != null && !eski.Bos("gecikmeli_talep"))) return;
-        app.KayitEkle("Gecikmeli SGK talebi", "personel_hareket", k.Id, k.Metin("ad_soyad") + " · talep " + k.Metin("talep_zamani") + " · son tarih " + k.Metin("bildirim_son_tarih"));
+        app.KayitEkle(Islem.GecikmeliTalep, "personel_hareket", k.Id, k.Metin("ad_soyad") + " · talep " + k.Metin("talep_zamani") + " · son tarih " + k.Metin("bildirim_son_tarih"));
         var m = app.Bul("mukellef", k.Tam("mukellef_id"));
         if (m != null) KuyrugaEkle(app, m.Id, "personel", MesajMetni(app, "personel", m, new MesajEki { Hareket = k }), "personel_hareket", k.Id);
     }
@@ -750,7 +750,7 @@ public static class Mm
         // The view counter and audit entry are written even when decryption returns null.
         var coz = SifreCoz(app, k.Metin("sifre_sifreli"));
         app.Db.Guncelle("yetki_sertifika", new Kayit { ["son_goruntuleme"] = Tr.Simdi(), ["goruntuleme_sayisi"] = k.Tam("goruntuleme_sayisi") + 1 }, k.Id);
-        app.KayitEkle("Şifre görüntülendi", "yetki_sertifika", k.Id, app.GorunumAdi("yetki_sertifika", k));
+        app.KayitEkle(Islem.SifreGoruntulendi, "yetki_sertifika", k.Id, app.GorunumAdi("yetki_sertifika", k));
         return coz;
     }
 
@@ -882,7 +882,7 @@ public static class Mm
                     sonuc.Fatura++;
                 }
         });
-        app.KayitEkle("Dönem açıldı", null, null, DonemEtiket(ay) + ": " + sonuc.Is + " iş, " + sonuc.Paket + " belge paketi, " + sonuc.Fatura + " büro faturası");
+        app.KayitEkle(Islem.DonemAcildi, null, null, DonemEtiket(ay) + ": " + sonuc.Is + " iş, " + sonuc.Paket + " belge paketi, " + sonuc.Fatura + " büro faturası");
         return sonuc;
     }
 
@@ -1046,7 +1046,7 @@ public static class Mm
             // to muaf.
             var acik = app.Say("donem_is", new Kosul { ["mukellef_id"] = mid, ["durum"] = AcikDurumlar });
             app.Db.Sorgu("UPDATE `donem_is` SET `durum` = 'muaf' WHERE `mukellef_id` = ? AND `durum` IN ('belge_bekleniyor', 'kayitta', 'kontrolde')", new object[] { mid });
-            app.KayitEkle("Mükellef ayrıldı", "mukellef", mid, "Mükellef ayrıldı; " + acik + " açık dönem işi muaf yapıldı.");
+            app.KayitEkle(Islem.MukellefAyrildi, "mukellef", mid, "Mükellef ayrıldı; " + acik + " açık dönem işi muaf yapıldı.");
             var bakiye = Bakiye(app, mid);
             if (bakiye > 0.01m && !app.TestKipi) app.Bildir("uyari", "Ayrılan mükellefin " + Tr.ParaBicim(bakiye, "₺") + " açık büro ücreti bakiyesi var.");
         }
@@ -1185,7 +1185,7 @@ public static class Mm
                 n++;
             }
         });
-        app.KayitEkle("GİB süre uzatması", "donem_is", null, app.GorunumAdi("beyan_turu", beyanId) + " · " + DonemEtiket(donem) + " · yeni son tarih " + yeniTarih + " · " + n + " iş");
+        app.KayitEkle(Islem.SureUzatmasi, "donem_is", null, app.GorunumAdi("beyan_turu", beyanId) + " · " + DonemEtiket(donem) + " · yeni son tarih " + yeniTarih + " · " + n + " iş");
         return n;
     }
 

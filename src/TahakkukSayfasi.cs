@@ -340,7 +340,7 @@ public static class TahakkukSayfasi
             }
         }
         // The log entry is written once per run with both counts, even when nothing matched.
-        app.KayitEkle("Tahakkuk eşleştirme", "donem_is", detay: EslesenS.Count.ToString(Inv) + " eşleşti, " + EslesmeyenS.Count.ToString(Inv) + " eşleşmedi (" + Mm.DonemEtiket(ay) + ")");
+        app.KayitEkle(Mm.Islem.TahakkukEslestirme, "donem_is", detay: EslesenS.Count.ToString(Inv) + " eşleşti, " + EslesmeyenS.Count.ToString(Inv) + " eşleşmedi (" + Mm.DonemEtiket(ay) + ")");
         // Stored before the refresh so the redraw triggered by Yenile can pick it up and show the
         // two result tables once.
         _sonuc = new EslesmeSonucu(app, ay, EslesenS, EslesmeyenS);
