@@ -758,15 +758,9 @@ public static class Mm
     // DÖNEM PLANI
     // ------------------------------------------------------------------
 
-    public sealed record Donem(string Tur, int Yil, int Ay, int SonAy)
-    {
-        public override string ToString() => $"Donem {{ Tur = {Tur}, Yil = {Yil}, Ay = {Ay}, SonAy = {SonAy} }}";
-    }
+    public sealed record Donem(string Tur, int Yil, int Ay, int SonAy);
 
-    public sealed record Kapsam(long Id, Kayit Beyan, string Donem)
-    {
-        public override string ToString() => $"Kapsam {{ Id = {Id}, Beyan = {Beyan}, Donem = {Donem} }}";
-    }
+    public sealed record Kapsam(long Id, Kayit Beyan, string Donem);
 
     public sealed record PlanIs(Kayit Mukellef, Kayit Beyan, string Donem, string SonTarih, long? Atanan);
     public sealed record PlanPaket(Kayit Mukellef, List<Kayit> Satirlar, string Teslim);
