@@ -46,18 +46,17 @@ namespace MusavirMasa
             // The definition may be wrapped under a "tanim" key or be the root itself; both shapes
             // are accepted.
             JsonNode tanim = kok?["tanim"] ?? kok;
-            JsonNode varliklarNode = tanim == null ? null : tanim["varliklar"];
-            JsonObject varliklar = varliklarNode as JsonObject;
+            JsonObject varliklar = tanim == null ? null : tanim["varliklar"] as JsonObject;
             System.Action<string, bool> yaz = (varlik, sadeceAy) =>
             {
                 // Missing entity, missing "alanlar" or missing "donem" field leaves that entity
                 // unchanged; only an existing "donem" object gets its options replaced.
-                JsonObject donem = (varliklar[varlik] as JsonNode) == null ? null : varliklar[varlik]["alanlar"] == null ? null : varliklar[varlik]["alanlar"]["donem"] as JsonObject;
+                JsonObject donem = varliklar[varlik] == null ? null : varliklar[varlik]["alanlar"] == null ? null : varliklar[varlik]["alanlar"]["donem"] as JsonObject;
                 if (donem == null)
                     return;
                 JsonObject secenek = new JsonObject();
                 foreach (var d in Mm.DonemSecenekleri(sadeceAy))
-                { var ceviri = d; secenek[ceviri.Key] = ceviri.Value; }
+                    secenek[d.Key] = d.Value;
                 donem["secenekler"] = secenek;
             };
             // With no "varliklar" object the input string is returned as given, not re-serialized,
@@ -91,12 +90,12 @@ namespace MusavirMasa
         {
             // Today's date is read on each colouring call rather than captured once, so rows
             // recolour correctly if the app stays open past midnight.
-            System.Func<string> b = delegate() { return Tr.Bugun(); };
+            System.Func<string> bugun = delegate() { return Tr.Bugun(); };
 
             // ---------- Mükellef (yönetilen şirket) ----------
             d.Varsayilan("mukellef", "belge_teslim_gunu", delegate(Uygulama app) { return app.SektorAyarTam("belge_teslim_gunu", 5); });
             d.Sanal("mukellef", "bakiye", delegate(Kayit k, Uygulama app) { return Mm.ParaGorur(app) ? (object) Mm.Bakiye(app, k.Id) : null; });
-            d.Sanal("mukellef", "belge_disiplin_puani", delegate(Kayit k, Uygulama app) { return (object) Mm.DisiplinPuani(app, k.Id); });
+            d.Sanal("mukellef", "belge_disiplin_puani", delegate(Kayit k, Uygulama app) { return Mm.DisiplinPuani(app, k.Id); });
             d.KaydetOnce("mukellef", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.MukellefOnce(k, eski, app); });
             d.KaydetSonra("mukellef", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { Mm.MukellefSonra(k, eski, app); });
             d.ListeKosul("mukellef", PersonelKosul("sorumlu"));
@@ -135,7 +134,7 @@ namespace MusavirMasa
             });
 
             // ---------- Dönem işi (mükellef × beyan) ----------
-            d.Sanal("donem_is", "kalan_gun", delegate(Kayit k, Uygulama app) { return (object) Mm.KalanGun(k); });
+            d.Sanal("donem_is", "kalan_gun", delegate(Kayit k, Uygulama app) { return Mm.KalanGun(k); });
             d.KaydetOnce("donem_is", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { return Mm.IsOnce(k, eski, app); });
             d.ListeKosul("donem_is", PersonelKosul("atanan"));
             d.DetayEk("donem_is", delegate(Kayit k, Uygulama app) { return MmArayuz.IsSuresi(k, app); });
@@ -162,7 +161,7 @@ namespace MusavirMasa
                 if (k.Metin("durum") == "tamam") return "yesil";
                 // Only an incomplete package can be red, and only once its delivery deadline is
                 // strictly before today.
-                return Mm.Once(k.Metin("teslim_son_gun"), b()) ? "kirmizi" : null;
+                return Mm.Once(k.Metin("teslim_son_gun"), bugun()) ? "kirmizi" : null;
             });
 
             // ---------- e-Tebligat (mükellef × dönem) ----------
@@ -170,17 +169,17 @@ namespace MusavirMasa
             d.KaydetSonra("tebligat", delegate(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler) { Mm.TebligatSonra(k, eski, app); });
             d.SatirRengi("tebligat", delegate(Kayit k, Uygulama app)
             {
-                string dt = k.Metin("durum");
+                string durum = k.Metin("durum");
                 // Answered or closed notices are grey regardless of any deadline; a notice with no
                 // reply deadline gets no colour.
-                if (dt == "cevaplandi" || dt == "kapandi") return "gri";
+                if (durum == "cevaplandi" || durum == "kapandi") return "gri";
                 if (!k.Bos("cevap_son_tarih"))
                 {
-                    if (Mm.Once(k.Metin("cevap_son_tarih"), b())) return "kirmizi";
+                    if (Mm.Once(k.Metin("cevap_son_tarih"), bugun())) return "kirmizi";
                     // Dates are compared as strings, which orders correctly only for fixed-width
                     // year-month-day text; for example a reply due within the next 7 days is
                     // yellow, an earlier one red.
-                    return string.CompareOrdinal(k.Metin("cevap_son_tarih"), Tr.TarihEkle(b(), 7, "day")) <= 0 ? "sari" : null;
+                    return string.CompareOrdinal(k.Metin("cevap_son_tarih"), Tr.TarihEkle(bugun(), 7, "day")) <= 0 ? "sari" : null;
                 }
                 return null;
             });
@@ -194,8 +193,8 @@ namespace MusavirMasa
                 // Once the movement is reported no colour applies; otherwise overdue is red and
                 // due within 2 days is yellow.
                 if (!k.Bos("bildirildi")) return null;
-                if (Mm.Once(k.Metin("bildirim_son_tarih"), b())) return "kirmizi";
-                return string.CompareOrdinal(k.Metin("bildirim_son_tarih"), Tr.TarihEkle(b(), 2, "day")) <= 0 ? "sari" : null;
+                if (Mm.Once(k.Metin("bildirim_son_tarih"), bugun())) return "kirmizi";
+                return string.CompareOrdinal(k.Metin("bildirim_son_tarih"), Tr.TarihEkle(bugun(), 2, "day")) <= 0 ? "sari" : null;
             });
 
             // ---------- Büro faturası (e-SMM) ----------
@@ -218,7 +217,7 @@ namespace MusavirMasa
                 if (k.Metin("esmm_durum") == "iptal") return "gri";
                 // A past due date makes the row red only while payment is not "odendi" and a due
                 // date is set; cancelled invoices are grey first.
-                if (k.Metin("odeme_durumu") != "odendi" && !k.Bos("vade") && Mm.Once(k.Metin("vade"), b())) return "kirmizi";
+                if (k.Metin("odeme_durumu") != "odendi" && !k.Bos("vade") && Mm.Once(k.Metin("vade"), bugun())) return "kirmizi";
                 return null;
             });
 
@@ -234,10 +233,10 @@ namespace MusavirMasa
             d.SatirRengi("yetki_sertifika", delegate(Kayit k, Uygulama app)
             {
                 if (k.Bos("gecerlilik_bitis")) return null;
-                if (Mm.Once(k.Metin("gecerlilik_bitis"), b())) return "kirmizi";
+                if (Mm.Once(k.Metin("gecerlilik_bitis"), bugun())) return "kirmizi";
                 // Credentials with no expiry get no colour; those expiring within 30 days are
                 // yellow.
-                return string.CompareOrdinal(k.Metin("gecerlilik_bitis"), Tr.TarihEkle(b(), 30, "day")) <= 0 ? "sari" : null;
+                return string.CompareOrdinal(k.Metin("gecerlilik_bitis"), Tr.TarihEkle(bugun(), 30, "day")) <= 0 ? "sari" : null;
             });
 
             // ---------- Ek ücretli iş ----------
@@ -254,11 +253,11 @@ namespace MusavirMasa
             });
             d.SatirRengi("gorev", delegate(Kayit k, Uygulama app)
             {
-                string dt = k.Metin("durum");
-                if (dt == "tamamlandi" || dt == "iptal") return "gri";
+                string durum = k.Metin("durum");
+                if (durum == "tamamlandi" || durum == "iptal") return "gri";
                 // An overdue deadline outranks urgency, so an overdue urgent task is red, not
                 // yellow.
-                if (!k.Bos("son_tarih") && Mm.Once(k.Metin("son_tarih"), b())) return "kirmizi";
+                if (!k.Bos("son_tarih") && Mm.Once(k.Metin("son_tarih"), bugun())) return "kirmizi";
                 return k.Metin("oncelik") == "acil" ? "sari" : null;
             });
 
@@ -268,16 +267,16 @@ namespace MusavirMasa
             d.DetayEk("iletisim_kaydi", delegate(Kayit k, Uygulama app) { return MmArayuz.MesajDetay(k, app); });
             d.SatirRengi("iletisim_kaydi", delegate(Kayit k, Uygulama app)
             {
-                string dt = k.Metin("durum");
+                string durum = k.Metin("durum");
                 // Queued messages are yellow and failed ones red; sent or other states get no
                 // colour.
-                if (dt == "kuyrukta") return "sari";
-                return dt == "hata" ? "kirmizi" : null;
+                if (durum == "kuyrukta") return "sari";
+                return durum == "hata" ? "kirmizi" : null;
             });
 
             // ---------- Panolar ----------
-            d.PanoOzel(6, delegate(Uygulama app) { return (object) MmArayuz.PanoBelge(app); });
-            d.PanoOzel(7, delegate(Uygulama app) { return (object) MmArayuz.PanoPersonel(app); });
+            d.PanoOzel(6, delegate(Uygulama app) { return MmArayuz.PanoBelge(app); });
+            d.PanoOzel(7, delegate(Uygulama app) { return MmArayuz.PanoPersonel(app); });
 
             // ---------- Raporlar ----------
             d.Rapor("personel-is-yuku", delegate(Uygulama app, SayfaBaglami ctx) { return MmRaporlar.IsYuku(app, ctx); });
