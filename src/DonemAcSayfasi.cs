@@ -43,9 +43,9 @@ public static class DonemAcSayfasi
             + ". Üç aylık beyanlar çeyrek sonu aylarında, yıllık beyanlar beyan ayından bir önceki ayın açılışında açılır.", "bilgi"));
         kok.Children.Add(Ui.Izgara(new[]
         {
-            Ui.Istatistik("Açılacak beyan işi", plan.Isler.Count.ToString(Inv), "liste", "mavi", Dd(plan.AtlananIs)),
-            Ui.Istatistik("Belge paketi", plan.Paketler.Count.ToString(Inv), "arsiv", "mor", Dd(plan.AtlananPaket)),
-            Ui.Istatistik("Büro faturası taslağı", plan.Faturalar.Count.ToString(Inv), "fis", "yesil", Dd(plan.AtlananFatura)),
+            Ui.Istatistik("Açılacak beyan işi", plan.Isler.Count.ToString(Inv), "liste", "mavi", AtlanacakNotu(plan.AtlananIs)),
+            Ui.Istatistik("Belge paketi", plan.Paketler.Count.ToString(Inv), "arsiv", "mor", AtlanacakNotu(plan.AtlananPaket)),
+            Ui.Istatistik("Büro faturası taslağı", plan.Faturalar.Count.ToString(Inv), "fis", "yesil", AtlanacakNotu(plan.AtlananFatura)),
             Ui.Istatistik("Fatura brüt toplamı", Tr.ParaBicim(plan.Faturalar.Sum(f => f.Brut), "₺"), "para",
                 "turuncu", "KDV hariç"),
         }, 4, 16, 190));
@@ -122,7 +122,7 @@ public static class DonemAcSayfasi
             Tr.TarihBicim(o.Son) + (Gun(o.Son) is DateTime g ? " " + Tr.GunAdi(Tr.IsoGun(g)) : string.Empty),
             o.Say.ToString(Inv),
             o.Atanmamis > 0
-                ? (object)Ui.Rozet(o.Atanmamis.ToString(Inv) + " atanmamış", "sari", true)
+                ? Ui.Rozet(o.Atanmamis.ToString(Inv) + " atanmamış", "sari", true)
                 : Ui.Rozet("tamam", "yesil", true),
         }).ToList();
         kok.Children.Add(Ui.Kart(Ui.Tablo(new TabloSutunu[]
@@ -145,13 +145,13 @@ public static class DonemAcSayfasi
             // The monthly fee, when positive, takes one invoice line, so only the remaining lines
             // count as extra work; with a fee of 5000 and three lines this shows "2 ek iş", and
             // with no fee all three count.
-            int tu = f.Kalemler.Count - (f.Mukellef.Ondalik("aylik_ucret") > 0M ? 1 : 0);
+            int ekIsSayisi = f.Kalemler.Count - (f.Mukellef.Ondalik("aylik_ucret") > 0M ? 1 : 0);
             return new object[]
             {
                 f.Mukellef.Metin("unvan"),
                 Tr.ParaBicim(f.Mukellef["aylik_ucret"], "₺"),
-                tu > 0
-                    ? (object)Ui.Rozet(tu.ToString(Inv) + " ek iş", "mor", true)
+                ekIsSayisi > 0
+                    ? Ui.Rozet(ekIsSayisi.ToString(Inv) + " ek iş", "mor", true)
                     : null,
                 Kalin(Tr.ParaBicim(f.Brut, "₺")),
             };
@@ -170,5 +170,5 @@ public static class DonemAcSayfasi
     }
 
     /// <summary>Atlanan kayıt açıklaması — sıfır veya altındaysa null döner.</summary>
-    internal static string Dd(int n) => n > 0 ? n.ToString(Inv) + " mevcut atlanacak" : null!;
+    internal static string AtlanacakNotu(int n) => n > 0 ? n.ToString(Inv) + " mevcut atlanacak" : null!;
 }

@@ -70,12 +70,12 @@ public static class EksikBelgeSayfasi
                 // pre-checked, so the bulk button acts on them by default.
                 var adim = Mm.HatirlatmaAdimi(p, null);
                 if (adim is not null) hatirlatilacakAdim[adim]++;
-                var sm = new CheckBox { IsChecked = adim is not null, Tag = id, ToolTip = "Seç", VerticalAlignment = VerticalAlignment.Center };
-                secimler.Add(sm);
+                var secim = new CheckBox { IsChecked = adim is not null, Tag = id, ToolTip = "Seç", VerticalAlignment = VerticalAlignment.Center };
+                secimler.Add(secim);
                 var telefon = m?.Metin("telefon") ?? string.Empty;
                 var pdfBtn = Ui.Buton("Yazı", "hayalet", "yazdir", () => Gezgin.Yazdir("belge_paketi", id, "eksik-belge-yazisi"), "Eksik belge talep yazısı (PDF)");
                 satirlar.Add(new object[] {
-                    sm,
+                    secim,
                     MmArayuz.IkiSatir(m?.Metin("unvan") ?? "?", telefon.Length > 0 ? Tr.TelefonBicim(telefon) : null),
                     MmArayuz.IkiSatir(Tr.TarihBicim(p["teslim_son_gun"]), gecen <= 0 ? (gecen == 0 ? "bugün" : (-gecen).ToString(Inv) + " gün var") : gecen.ToString(Inv) + " gün geçti", false, gecen > 0 ? "DangerBrush" : null, false),
                     MmArayuz.KucukCubuk((int)p.Tam("tamamlanma_yuzde"), 90),
@@ -183,8 +183,8 @@ public static class EksikBelgeSayfasi
                     var hatali = 0;
                     // Each click sends at most 100 e-mails, oldest planned first. The button label
                     // can show a larger total, so further clicks handle the rest.
-                    var epostaCevap = app.Listele("iletisim_kaydi", new Kosul { ["durum"] = "kuyrukta", ["kanal"] = "eposta" }, "planlanan_zaman ASC", 100);
-                    foreach (var kayit in epostaCevap)
+                    var kuyruktakiEpostalar = app.Listele("iletisim_kaydi", new Kosul { ["durum"] = "kuyrukta", ["kanal"] = "eposta" }, "planlanan_zaman ASC", 100);
+                    foreach (var kayit in kuyruktakiEpostalar)
                     {
                         var (tamam, hata) = Mm.EpostaGonder(app, kayit);
                         // Each record is saved right after its own send attempt, so earlier

@@ -31,7 +31,7 @@ public static class IsPanosuSayfasi
         // and with no signed-in user this becomes 0, which drops the assignee condition entirely.
         if (personel) atananF = app.Kimlik.Kullanici?.Id ?? 0;     // kullanıcı başkasının işini göremez
         var yazabilir = app.Kimlik.Izin("donem_is", "yaz");
-        bool denetim = app.Kimlik.RolIzinli("mali_musavir");       // süre uzatma komutu
+        bool sureUzatabilir = app.Kimlik.RolIzinli("mali_musavir");       // süre uzatma komutu
         var kapsam = Mm.AyKapsami(app, ay);
 
         var isler = new List<Kayit>();
@@ -81,13 +81,13 @@ public static class IsPanosuSayfasi
         // Başlık istatistikleri: kapsamdaki toplam, açık, geciken, beyanı verilmiş
         var kapsamMetni = Mm.KapsamMetni(kapsam.Values);
         var acik = isler.Count(i => Mm.AcikDurumlar.Contains(i.Metin("durum")));
-        var geciken2 = isler.Count(Mm.IsGecikti);
+        var gecikenSayisi = isler.Count(Mm.IsGecikti);
         var verilmis = isler.Count(i => i.Metin("durum") is "beyan_verildi" or "tahakkuk_gonderildi" or "odendi");
         var muaf = isler.Count(i => i.Metin("durum") == "muaf");
         kok.Children.Add(Ui.Izgara(new UIElement[] {
             Ui.Istatistik("Toplam iş", isler.Count.ToString(Inv), "liste", "mavi", Mm.DonemEtiket(ay)),
             Ui.Istatistik("Açık", acik.ToString(Inv), "saat", "turuncu"),
-            Ui.Istatistik("Geciken", geciken2.ToString(Inv), "uyari", geciken2 > 0 ? "kirmizi" : "yesil"),
+            Ui.Istatistik("Geciken", gecikenSayisi.ToString(Inv), "uyari", gecikenSayisi > 0 ? "kirmizi" : "yesil"),
             Ui.Istatistik("Beyanı verilen", verilmis.ToString(Inv), "onay", "yesil", isler.Count > 0
                 ? "%" + Math.Round(100d * verilmis / Math.Max(1, isler.Count - muaf), MidpointRounding.AwayFromZero).ToString("0", Inv) : null) },
             4, 16d, 190d));
@@ -154,7 +154,7 @@ public static class IsPanosuSayfasi
         kok.Children.Add(Ui.Kart(gorunumIcerik, altBaslik, toplu, null, new Thickness(0)));
 
         // Süre uzatması: bu sayfanın özgün komutu (yalnız mali müşavir)
-        if (denetim && sutunlar.Count > 0)
+        if (sureUzatabilir && sutunlar.Count > 0)
         {
             var beyanSec = Ui.Secim("Beyan türü ve dönem", sutunlar.Select(x => new SecimOgesi(x.Id.ToString(Inv),
                 x.Beyan.Metin("ad") + " · " + Mm.DonemEtiket(x.Donem))), null, "Seçiniz…");
@@ -306,7 +306,7 @@ public static class IsPanosuSayfasi
             satir++;
         }
 
-        var kaydirma = new ScrollViewer
+        return new ScrollViewer
         {
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
@@ -314,7 +314,6 @@ public static class IsPanosuSayfasi
             Focusable = false,
             Margin = new Thickness(0, 0, 0, 6)
         };
-        return kaydirma;
     }
 
     static UIElement BaslikHucresi(string baslik, string? alt, int sutun)
@@ -407,13 +406,12 @@ public static class IsPanosuSayfasi
             sira++;
         }
 
-        var kaydirma = new ScrollViewer
+        return new ScrollViewer
         {
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = izgara,
             Focusable = false
         };
-        return kaydirma;
     }
 }

@@ -109,14 +109,14 @@ public static class TahakkukSayfasi
         {
             // Lines are split on any of CRLF, CR or LF, trimmed, and blank lines dropped; pasted
             // lines carry no file path.
-            List<(string Satir, string? Dosya)> yasit = Regex.Split(satirKutu.Deger.Trim(), "\r\n|\r|\n")
+            List<(string Satir, string? Dosya)> yapistirilan = Regex.Split(satirKutu.Deger.Trim(), "\r\n|\r|\n")
                 .Select(x => x.Trim()).Where(x => x.Length > 0).Select(x => ((string, string?))(x, null)).ToList();
-            if (yasit.Count == 0)
+            if (yapistirilan.Count == 0)
             {
                 app.Bildir("uyari", "Eşleştirilecek satır yok. e-Beyanname tahakkuk listesinden satırları kopyalayıp yapıştırın.");
                 return;
             }
-            Eslestir(app, b, ay, beyanF, yasit, i => !personel || i.Tam("atanan") == benim);
+            Eslestir(app, b, ay, beyanF, yapistirilan, i => !personel || i.Tam("atanan") == benim);
         });
         esle.HorizontalAlignment = HorizontalAlignment.Left;
         var satirKart = Ui.Kart(Ui.Dikey(10, satirKutu, esle), "Tahakkuk listesi yapıştır");
@@ -291,8 +291,8 @@ public static class TahakkukSayfasi
     private static void Eslestir(CY.Veri.Uygulama app, CY.Veri.SayfaBaglami b, string ay, long beyanF,
         List<(string Satir, string? Dosya)> girdiler, Func<CY.Veri.Kayit, bool> yetkili)
     {
-        var EslesenS = new List<(string Satir, string Is, string Tutar, long IsId)>();
-        var EslesmeyenS = new List<(string Satir, string Neden)>();
+        var eslesen = new List<(string Satir, string Is, string Tutar, long IsId)>();
+        var eslesmeyen = new List<(string Satir, string Neden)>();
         foreach ((string satir, string? dosya) in girdiler)
         {
             Mm.TahakkukBilgisi bilgi = Mm.TahakkukSatiri(satir);
@@ -306,44 +306,44 @@ public static class TahakkukSayfasi
             }
             if (kaydi is null)
             {
-                EslesmeyenS.Add((satir, neden ?? string.Empty));
+                eslesmeyen.Add((satir, neden ?? string.Empty));
                 continue;
             }
             try
             {
-                var altk = new CY.Veri.Kayit();
+                var degisiklik = new CY.Veri.Kayit();
                 if (dosya is not null)
                 {
-                    altk["tahakkuk_pdf"] = app.DosyaKaydet(dosya, "tahakkuk", false);
+                    degisiklik["tahakkuk_pdf"] = app.DosyaKaydet(dosya, "tahakkuk", false);
                 }
                 if (bilgi.Tutar is not null)
                 {
-                    altk["tahakkuk_tutari"] = bilgi.Tutar;
+                    degisiklik["tahakkuk_tutari"] = bilgi.Tutar;
                 }
                 if (bilgi.Vade is not null)
                 {
-                    altk["odeme_vadesi"] = bilgi.Vade;
+                    degisiklik["odeme_vadesi"] = bilgi.Vade;
                 }
                 // Nothing is saved when the line carried no file, amount or due date; the line
                 // still counts as matched.
-                if (altk.Count > 0)
+                if (degisiklik.Count > 0)
                 {
-                    app.Kaydet("donem_is", altk, kaydi.Id, secenek: CY.Veri.KaydetSecenek.SessizSecenek);
+                    app.Kaydet("donem_is", degisiklik, kaydi.Id, secenek: CY.Veri.KaydetSecenek.SessizSecenek);
                 }
-                EslesenS.Add((satir,
+                eslesen.Add((satir,
                     app.GorunumAdi("mukellef", kaydi.Tam("mukellef_id")) + " · " + app.GorunumAdi("beyan_turu", kaydi.Tam("beyan_turu_id")) + " · " + Mm.DonemEtiket(kaydi.Metin("donem")),
                     bilgi.Tutar is null ? "—" : CY.Veri.Tr.ParaBicim(bilgi.Tutar), kaydi.Id));
             }
             catch (Exception ex) when (ex is CY.Veri.Hata or IOException or UnauthorizedAccessException)
             {
-                EslesmeyenS.Add((satir, Mm.HataMetni(ex)));
+                eslesmeyen.Add((satir, Mm.HataMetni(ex)));
             }
         }
         // The log entry is written once per run with both counts, even when nothing matched.
-        app.KayitEkle(Mm.Islem.TahakkukEslestirme, "donem_is", detay: EslesenS.Count.ToString(Inv) + " eşleşti, " + EslesmeyenS.Count.ToString(Inv) + " eşleşmedi (" + Mm.DonemEtiket(ay) + ")");
+        app.KayitEkle(Mm.Islem.TahakkukEslestirme, "donem_is", detay: eslesen.Count.ToString(Inv) + " eşleşti, " + eslesmeyen.Count.ToString(Inv) + " eşleşmedi (" + Mm.DonemEtiket(ay) + ")");
         // Stored before the refresh so the redraw triggered by Yenile can pick it up and show the
         // two result tables once.
-        _sonuc = new EslesmeSonucu(app, ay, EslesenS, EslesmeyenS);
+        _sonuc = new EslesmeSonucu(app, ay, eslesen, eslesmeyen);
         KayitIslemleri.Duyur("donem_is");
         b.Yenile();
     }
