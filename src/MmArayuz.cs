@@ -29,14 +29,14 @@ public static class MmArayuz
         int geciken = app.Say("donem_is", new Kosul { ["mukellef_id"] = id, ["durum"] = Mm.AcikDurumlar, ["gecerli_son_tarih <"] = ":bugun" });
         long? disiplin = k.TamVeyaNull("belge_disiplin_puani");
 
-        var dortlu = Ui.Izgara(new UIElement[]
+        var isSayilari = Ui.Izgara(new UIElement[]
         {
             Ui.Istatistik("Açık beyan işi", acik.ToString(Inv), "takvim", "mavi",
                 onTik: () => Gezgin.Liste("donem_is", new { mukellef_id = id })),
             Ui.Istatistik("Geciken iş", geciken.ToString(Inv), "uyari", geciken > 0 ? "kirmizi" : "yesil"),
         }, 2);
 
-        var yigin = Ui.Dikey(10, dortlu);
+        var yigin = Ui.Dikey(10, isSayilari);
         yigin.Children.Add(Ui.Istatistik("Belge disiplini",
             disiplin == null ? "—" : disiplin.Value.ToString(Inv), "belge", Mm.PuanRengi(disiplin),
             alt: "100 − 5 × ortalama gecikme günü (son 6 paket)"));
@@ -178,7 +178,7 @@ public static class MmArayuz
 
     private static UIElement SifreKutusu(string duz)
     {
-        var td = new TextBox
+        var kutu = new TextBox
         {
             Text = duz,
             IsReadOnly = true,
@@ -189,8 +189,8 @@ public static class MmArayuz
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
             MinWidth = 120,
         };
-        td.SetResourceReference(Control.ForegroundProperty, "TextBrush");
-        var cerceve = new Border { Child = td, CornerRadius = new CornerRadius(6), Padding = new System.Windows.Thickness(10, 4, 10, 4), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        kutu.SetResourceReference(Control.ForegroundProperty, "TextBrush");
+        var cerceve = new Border { Child = kutu, CornerRadius = new CornerRadius(6), Padding = new System.Windows.Thickness(10, 4, 10, 4), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         cerceve.SetResourceReference(Border.BackgroundProperty, "WarnLightBrush");
         var etiket = Ui.Yazi("Şifre:", boyut: 13, kalin: true, sar: false);
         etiket.VerticalAlignment = System.Windows.VerticalAlignment.Center;
@@ -243,7 +243,7 @@ public static class MmArayuz
 
         // The list cannot be empty here because of the check above. Halves round away from zero,
         // so averages of 62.5 give 63 rather than banker's 62.
-        int ort = (int)Math.Round(paketler.Average(p => (double)p.Tam("tamamlanma_yuzde")), MidpointRounding.AwayFromZero);
+        int ort = (int)Math.Round(paketler.Average(p => p.Tam("tamamlanma_yuzde")), MidpointRounding.AwayFromZero);
         int tamam = paketler.Count(p => p.Metin("durum") == "tamam");
         var baslik = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, FontSize = 13 };
         baslik.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");

@@ -64,7 +64,7 @@ public static class MmRaporlar
             dip[4] += toplam;
         }
 
-        var kart = Ui.Kart(Ui.Tablo(new TabloSutunu[]
+        return Ui.Kart(Ui.Tablo(new TabloSutunu[]
         {
             new TabloSutunu("Mükellef", false, "2.4*", 0, true),
             "0–30 gün:sag",
@@ -79,8 +79,6 @@ public static class MmRaporlar
             Tr.ParaBicim(dip[2], "₺"), Tr.ParaBicim(dip[3], "₺"), Tr.ParaBicim(dip[4], "₺"), null,
         }, acKayitId: i => Gezgin.Ac("mukellef", idler[i]), bosMetin: "Açık büro ücreti alacağı yok."),
             "Vadeye göre açık büro ücreti (vade tarihinden bugüne)");
-
-        return kart;
     }
 
     // -------------------------------------------------------------------
@@ -241,18 +239,18 @@ public static class MmRaporlar
                 ["gecerli_son_tarih <="] = bit, ["durum !="] = "muaf",
             });
             // Açık görevler de bu personelin yükündendir.
-            int plaket = app.Say("gorev", new Kosul
+            int acikGorev = app.Say("gorev", new Kosul
                 { ["atanan"] = uid, ["durum"] = new[] { "acik", "devam", "beklemede" } });
             // Staff with neither period work in range nor open tasks are left out of the table
             // entirely.
-            if (donemIsi.Count == 0 && plaket == 0) continue;
+            if (donemIsi.Count == 0 && acikGorev == 0) continue;
 
             // Tamamlanan işler; beyanı son tarihte ya da önce verilenler zamanındadır.
-            var acik = donemIsi.Where(i =>
+            var tamamlanan = donemIsi.Where(i =>
                 !Mm.AcikDurumlar.Contains(i.Metin("durum"))).ToList();
             // A finished job with no filing date is never counted as on time; dates compare as ISO
             // strings, so filing on the deadline day counts.
-            int zamanIci = acik.Count(i =>
+            int zamanIci = tamamlanan.Count(i =>
                 !i.Bos("beyan_tarihi") &&
                 string.CompareOrdinal(i.Metin("beyan_tarihi"), i.Metin("gecerli_son_tarih")) <= 0);
             int gecikti = donemIsi.Count(Mm.IsGecikti);
@@ -260,11 +258,11 @@ public static class MmRaporlar
             satirlar.Add(new object[]
             {
                 ad,
-                donemIsi.Count.ToString(Inv), acik.Count.ToString(Inv),
-                acik.Count > 0 ? "%" + Mm.Yuvarla(100m * zamanIci / acik.Count, 0).ToString("0", Inv)
+                donemIsi.Count.ToString(Inv), tamamlanan.Count.ToString(Inv),
+                tamamlanan.Count > 0 ? "%" + Mm.Yuvarla(100m * zamanIci / tamamlanan.Count, 0).ToString("0", Inv)
                                : "—",
                 acikSayi.ToString(Inv), gecikti > 0 ? Ui.Rozet(gecikti.ToString(Inv), "kirmizi", true) : "0",
-                plaket.ToString(Inv),
+                acikGorev.ToString(Inv),
             });
         }
         return Ui.Kart(Ui.Tablo(new TabloSutunu[]
