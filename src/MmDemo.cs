@@ -16,7 +16,7 @@ public static class MmDemo
     /// <summary>Bugünkü ayın ilk gününden <paramref name="ay"/> ay kaydırılmış tarih (yyyy-MM-dd).</summary>
     static string AyBasi(int ay)
     {
-        var d = new DateTime(CY.Veri.Saat.Bugun.Year, Saat.Bugun.Month, 1).AddMonths(ay);
+        var d = new DateTime(Saat.Bugun.Year, Saat.Bugun.Month, 1).AddMonths(ay);
         return d.ToString("yyyy-MM-dd", Inv);
     }
 
@@ -48,7 +48,7 @@ public static class MmDemo
         long p2 = app.KullaniciOlustur("Burak Aslan", "personel2@demo.local", "Demo1234", "personel", "05446663344");
         long onBuro = app.KullaniciOlustur("Zeynep Çelik", "onburo@demo.local", "Demo1234", "on_buro", "05357774455");
 
-        var szl = new[]
+        var mukellefTanimlari = new[]
         {
             new MukellefTanimi("Uludağ Örme Tekstil San. ve Tic. Ltd. Şti.", "Uludağ Örme", Tur: "ltd", Defter: "bilanco", Vkn: true,
                 Vd: "Ertuğrulgazi", Ilce: "Osmangazi", Yetkili: "Murat Uludağ", Yuk: "kdv1,kdv2,muhsgk,damga,gecici,kurumlar,edefter", Calisan: 23, Hasilat: 18_500_000m, Ef: 1, Ucret: 16_500m, Sorumlu: p1,
@@ -96,7 +96,7 @@ public static class MmDemo
 
         var idler = new List<long>();
         var profil = new Dictionary<long, Profil>();
-        foreach (var m in szl)
+        foreach (var m in mukellefTanimlari)
         {
             // The parenthesised title is stripped so that only the first word of the contact name
             // feeds the e-mail address; "Nurettin Bal (Yönetim K. Bşk.)" gives "Nurettin".
@@ -224,8 +224,8 @@ public static class MmDemo
                 }
                 else
                 {
-                    var taslak = Tr.TarihEkle(son, -(int)Demo.Sayi(0, 4), "day");
-                    r["beyan_tarihi"] = taslak;
+                    var beyanTarihi = Tr.TarihEkle(son, -(int)Demo.Sayi(0, 4), "day");
+                    r["beyan_tarihi"] = beyanTarihi;
                     r["durum"] = odemeli ? (Demo.Olasilik(88) ? "odendi" : "tahakkuk_gonderildi") : "beyan_verildi";
                     if (odemeli)
                     {
@@ -235,7 +235,7 @@ public static class MmDemo
                         // string, so a yyyy-MM-dd deadline gives that year followed by a ten-digit
                         // zero-padded number.
                         r["tahakkuk_no"] = son[..4] + Demo.Sayi(1_000_000, 999_999_999).ToString("0000000000", Inv);
-                        r["gonderim_zamani"] = taslak + " 16:40:00";
+                        r["gonderim_zamani"] = beyanTarihi + " 16:40:00";
                     }
                 }
             }
@@ -274,7 +274,7 @@ public static class MmDemo
             // Only the last completed period is treated as current; packages of older periods are
             // always marked received and get no reminders.
             bool gecmis = p.Metin("donem") != baz;
-            var kalems = new List<Kayit>();
+            var kalemler = new List<Kayit>();
             string? alimSonu = null;
 
             foreach (var k in app.Kalemler("belge_paketi", p.Id))
@@ -283,27 +283,27 @@ public static class MmDemo
                 // to four days early, poor ones three to fourteen days late.
                 long gecikme = durum switch { "iyi" => Demo.Sayi(-4, 0), "orta" => Demo.Sayi(-1, 5), _ => Demo.Sayi(3, 14) };
                 string alim = Tr.TarihEkle(teslim, (int)gecikme, "day");
-                string al = "alindi";
+                string kalemDurum = "alindi";
                 if (!gecmis)
                 {
                     // A document whose receipt date would still be in the future counts as
                     // missing, as do random shares of poor and average firms.
                     if (Mm.Once(bugun, alim) || (durum == "kotu" && Demo.Olasilik(65)) || (durum == "orta" && Demo.Olasilik(30)))
-                        al = "eksik";
+                        kalemDurum = "eksik";
                 }
-                if (al == "alindi" && k.Bos("zorunlu") && Demo.Olasilik(50)) al = "bu_ay_yok";
+                if (kalemDurum == "alindi" && k.Bos("zorunlu") && Demo.Olasilik(50)) kalemDurum = "bu_ay_yok";
                 alim = EnKucuk(alim, bugun); // alınma tarihi bugünden ileride olmasın
 
                 // The package completion date is the latest receipt date among non-missing items,
                 // and stays null when every item is missing.
-                if (al != "eksik") alimSonu = EnBuyuk(alimSonu ?? alim, alim);
-                kalems.Add(new Kayit
+                if (kalemDurum != "eksik") alimSonu = EnBuyuk(alimSonu ?? alim, alim);
+                kalemler.Add(new Kayit
                 {
                     ["belge_turu_id"] = k["belge_turu_id"],
                     ["zorunlu"] = k["zorunlu"],
-                    ["kalem_durum"] = al,
-                    ["alinma_tarihi"] = al == "alindi" ? alim : null,
-                    ["teslim_sekli"] = al == "eksik" ? null : Demo.Sec(new[] { "whatsapp", "whatsapp", "eposta", "elden", "muhasebe_paketi" }),
+                    ["kalem_durum"] = kalemDurum,
+                    ["alinma_tarihi"] = kalemDurum == "alindi" ? alim : null,
+                    ["teslim_sekli"] = kalemDurum == "eksik" ? null : Demo.Sec(new[] { "whatsapp", "whatsapp", "eposta", "elden", "muhasebe_paketi" }),
                 });
             }
 
@@ -314,7 +314,7 @@ public static class MmDemo
                 guncellenen["hatirlatma_sayisi"] = sayi;
                 guncellenen["son_hatirlatma"] = sayi > 0 ? Zaman(-(int)Demo.Sayi(2, 4), "09:30:00") : null;
             }
-            app.Kaydet("belge_paketi", guncellenen, id: p.Id, satirlar: kalems, secenek: sessiz);
+            app.Kaydet("belge_paketi", guncellenen, id: p.Id, satirlar: kalemler, secenek: sessiz);
 
             // Gönderilen son hatırlatma iletişim kaydına da yazılır.
             var yeni = app.Bul("belge_paketi", p.Id);
@@ -355,28 +355,28 @@ public static class MmDemo
             string durum = profil[fat.Tam("mukellef_id")].Odeme;
             // An invoice whose period is not one of the five gives the default tuple, so its Geri
             // is 0.
-            int ay = donemler.FirstOrDefault(a => a.Ay == fat.Metin("donem")).Geri;
+            int geri = donemler.FirstOrDefault(a => a.Ay == fat.Metin("donem")).Geri;
 
             // Whether an invoice is paid depends on payment habit and age: good payers leave only
             // the latest period partly unpaid, slow payers pay from three months back, and the
             // rest only the oldest period.
             bool odemis = durum switch
             {
-                "iyi" => ay < 2 ? Demo.Olasilik(40) : true,
-                "yavas" => ay >= 3,
-                "koza" => ay >= 2,
-                _ => ay >= 5,
+                "iyi" => geri < 2 ? Demo.Olasilik(40) : true,
+                "yavas" => geri >= 3,
+                "koza" => geri >= 2,
+                _ => geri >= 5,
             };
 
             // The payment date is two to fourteen days after the invoice, but never later than
             // today.
-            string oo = EnKucuk(bugun, Tr.TarihEkle(fat["duzenleme_tarihi"], (int)Demo.Sayi(2, 14), "day"));
+            string odemeTarihi = EnKucuk(bugun, Tr.TarihEkle(fat["duzenleme_tarihi"], (int)Demo.Sayi(2, 14), "day"));
             if (odemis)
             {
                 app.Kaydet("tahsilat", new Kayit
                 {
                     ["mukellef_id"] = fat["mukellef_id"],
-                    ["tarih"] = oo,
+                    ["tarih"] = odemeTarihi,
                     ["tutar"] = fat["net_tahsil"],
                     ["yontem"] = Demo.Sec(new[] { "havale_eft", "havale_eft", "havale_eft", "nakit", "kredi_karti" }),
                     ["buro_fatura_id"] = Demo.Olasilik(50) ? fat.Id : null,
@@ -384,12 +384,12 @@ public static class MmDemo
                     ["aciklama"] = $"{Mm.DonemEtiket(fat.Metin("donem"))} müşavirlik ücreti",
                 }, secenek: sessiz);
             }
-            else if (durum == "kotu" && ay == 4) // kısmi ödeme örneği
+            else if (durum == "kotu" && geri == 4) // kısmi ödeme örneği
             {
                 app.Kaydet("tahsilat", new Kayit
                 {
                     ["mukellef_id"] = fat["mukellef_id"],
-                    ["tarih"] = oo,
+                    ["tarih"] = odemeTarihi,
                     ["tutar"] = Mm.Yuvarla(fat.Ondalik("net_tahsil") / 2m, 2),
                     ["yontem"] = "nakit",
                     ["tahsil_eden"] = onBuro,
@@ -399,7 +399,7 @@ public static class MmDemo
         }
 
         // ---------- Görevler ----------
-        foreach (var g in new[]
+        foreach (var g in new (string Baslik, int Muk, string Tur, long Atanan, int Baslangic, int Son, string Oncelik, string Durum, decimal EkUcret, string Tekrar)[]
         {
             ("Şube açılışı ve vergi dairesi işe başlama bildirimi", 1, "genel", smmm, -12, -4, "normal", "tamamlandi", 5000m, "yok"),
             ("Şahıs işletmesinden limited şirkete geçiş (kuruluş)", 10, "sirket_kurulus", p1, -6, 12, "yuksek", "devam", 12000m, "yok"),
@@ -413,22 +413,22 @@ public static class MmDemo
         {
             app.Kaydet("gorev", new Kayit
             {
-                ["baslik"] = g.Item1,
-                ["mukellef_id"] = idler[g.Item2],
-                ["tur"] = g.Item3,
-                ["atanan"] = g.Item4,
-                ["baslangic"] = Gun(g.Item5),
-                ["son_tarih"] = Gun(g.Item6),
-                ["oncelik"] = g.Item7,
-                ["durum"] = g.Item8,
-                ["tamamlanma_tarihi"] = g.Item8 == "tamamlandi" ? Gun(-3) : null,
-                ["ek_ucret"] = g.Item9,
-                ["tekrar"] = g.Item10,
+                ["baslik"] = g.Baslik,
+                ["mukellef_id"] = idler[g.Muk],
+                ["tur"] = g.Tur,
+                ["atanan"] = g.Atanan,
+                ["baslangic"] = Gun(g.Baslangic),
+                ["son_tarih"] = Gun(g.Son),
+                ["oncelik"] = g.Oncelik,
+                ["durum"] = g.Durum,
+                ["tamamlanma_tarihi"] = g.Durum == "tamamlandi" ? Gun(-3) : null,
+                ["ek_ucret"] = g.EkUcret,
+                ["tekrar"] = g.Tekrar,
             }, secenek: sessiz);
         }
 
         // ---------- Gelen tebligatlar ----------
-        foreach (var t in new[]
+        foreach (var t in new (int Muk, string Kurum, string Kanal, string Konu, int Ulasma, int Sure, string Durum, long Sorumlu)[]
         {
             (2, "gib", "e_tebligat", "Vergi incelemesi bildirimi ve defter ibraz yazısı", -6, 15, "cevap_hazirlaniyor", smmm),
             (0, "gib", "e_tebligat", "KDV iadesi eksiklik yazısı (YMM raporu talebi)", -12, 30, "mukellefe_bildirildi", p1),
@@ -441,17 +441,17 @@ public static class MmDemo
         {
             app.Kaydet("tebligat", new Kayit
             {
-                ["mukellef_id"] = idler[t.Item1],
-                ["kurum"] = t.Item2,
-                ["kanal"] = t.Item3,
-                ["konu"] = t.Item4,
+                ["mukellef_id"] = idler[t.Muk],
+                ["kurum"] = t.Kurum,
+                ["kanal"] = t.Kanal,
+                ["konu"] = t.Konu,
                 ["evrak_no"] = "E-" + Demo.Sayi(10_000_000, 99_999_999).ToString(Inv),
-                ["ulasma_tarihi"] = Gun(t.Item5),
-                ["yasal_sure_gun"] = t.Item6,
-                ["sorumlu"] = t.Rest.Item1,
-                ["durum"] = t.Item7,
-                ["mukellefe_bildirim"] = t.Item7 == "yeni" ? null : Zaman(t.Item5 + 1, "11:20:00"),
-                ["sonuc"] = t.Item7 is "cevaplandi" or "kapandi" ? "Cevap yazısı ve ekleri süresinde verildi." : null,
+                ["ulasma_tarihi"] = Gun(t.Ulasma),
+                ["yasal_sure_gun"] = t.Sure,
+                ["sorumlu"] = t.Sorumlu,
+                ["durum"] = t.Durum,
+                ["mukellefe_bildirim"] = t.Durum == "yeni" ? null : Zaman(t.Ulasma + 1, "11:20:00"),
+                ["sonuc"] = t.Durum is "cevaplandi" or "kapandi" ? "Cevap yazısı ve ekleri süresinde verildi." : null,
             }, secenek: sessiz);
         }
 
@@ -472,20 +472,20 @@ public static class MmDemo
         {
             app.Kaydet("personel_hareket", new Kayit
             {
-                ["mukellef_id"] = idler[ph.Item1],
-                ["hareket"] = ph.Item2,
-                ["ad_soyad"] = ph.Item3,
+                ["mukellef_id"] = idler[ph.Muk],
+                ["hareket"] = ph.Hareket,
+                ["ad_soyad"] = ph.Ad,
                 ["tckn"] = Demo.Tckn(),
                 ["telefon"] = Demo.Telefon(),
-                ["hareket_tarihi"] = Gun(ph.Item4),
-                ["brut_ucret"] = ph.Rest.Item1,
-                ["meslek_kodu"] = ph.Item2 == "giris" ? Demo.Sec(new[] { "5223.08", "7212.06", "4110.01", "8322.01" }) : null,
-                ["cikis_kodu"] = ph.Item2 == "cikis" ? Demo.Sec(new[] { "k03", "k04", "k05" }) : null,
-                ["talep_zamani"] = Zaman(ph.Item5, "14:05:00"),
+                ["hareket_tarihi"] = Gun(ph.Gun),
+                ["brut_ucret"] = ph.Ucret,
+                ["meslek_kodu"] = ph.Hareket == "giris" ? Demo.Sec(new[] { "5223.08", "7212.06", "4110.01", "8322.01" }) : null,
+                ["cikis_kodu"] = ph.Hareket == "cikis" ? Demo.Sec(new[] { "k03", "k04", "k05" }) : null,
+                ["talep_zamani"] = Zaman(ph.Talep, "14:05:00"),
                 ["talep_kaynagi"] = Demo.Sec(new[] { "whatsapp", "telefon", "eposta" }),
-                ["bildirildi"] = ph.Item6,
-                ["bildirim_tarihi"] = ph.Item7 == null ? null : Gun(ph.Item7.Value),
-                ["isleyen"] = ph.Item6 != 0 ? p1 : null,
+                ["bildirildi"] = ph.Bildirildi,
+                ["bildirim_tarihi"] = ph.BildirimGun == null ? null : Gun(ph.BildirimGun.Value),
+                ["isleyen"] = ph.Bildirildi != 0 ? p1 : null,
             }, secenek: sessiz);
         }
 
@@ -519,10 +519,10 @@ public static class MmDemo
         }
 
         // ---------- Son dönem: ödeme bildirimleri ve iletişim kayıtları ----------
-        var cur = app.Listele("donem_is", new Kosul { ["donem"] = baz, ["durum"] = "beyan_verildi", ["tahakkuk_tutari >"] = 0, ["mukellef_id"] = new[] { idler[0], idler[1], idler[8] } });
+        var bildirilecekIsler = app.Listele("donem_is", new Kosul { ["donem"] = baz, ["durum"] = "beyan_verildi", ["tahakkuk_tutari >"] = 0, ["mukellef_id"] = new[] { idler[0], idler[1], idler[8] } });
         // Payment notices are queued for at most three current-period filed jobs with a positive
         // accrual, limited to three chosen firms.
-        Mm.OdemeBildirimiKuyrukla(app, cur.Take(3).Select(i => i.Id).ToList());
+        Mm.OdemeBildirimiKuyrukla(app, bildirilecekIsler.Take(3).Select(i => i.Id).ToList());
 
         app.Kaydet("iletisim_kaydi", new Kayit
         {
