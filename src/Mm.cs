@@ -953,10 +953,10 @@ public static class Mm
         // The period is first derived from the opening rule for the month. If the month does not
         // open this declaration, the month is normalised to the declaration's period instead.
         var donem = AcilacakDonem(b, ay) ?? DonemNormalle(ay, b.Metin("periyot"));
-        var isRow = app.Listele("donem_is", new Kosul { ["mukellef_id"] = m.Id, ["beyan_turu_id"] = b.Id, ["donem"] = donem }, null, 1).FirstOrDefault();
-        if (isRow == null)
+        var isKaydi = app.Listele("donem_is", new Kosul { ["mukellef_id"] = m.Id, ["beyan_turu_id"] = b.Id, ["donem"] = donem }, null, 1).FirstOrDefault();
+        if (isKaydi == null)
             return (null, (m.Bos("kisa_ad") ? m.Metin("unvan") : m.Metin("kisa_ad")) + " için " + b.Metin("ad") + " · " + DonemEtiket(donem) + " işi açılmamış");
-        return (isRow, null);
+        return (isKaydi, null);
     }
 
     public static int OdemeBildirimiKuyrukla(Uygulama app, IEnumerable<long> isIdleri)

@@ -171,13 +171,13 @@ public static class MmTestler
                         && !tipler.Any(a => a.Contains("Z rapor", StringComparison.Ordinal)),
                 "Şirkette personel puantajı olmalı, Z raporu olmamalı: " + string.Join(", ", tipler));
 
-            var di = satirlar.Where(s => !s.Bos("zorunlu")).ToList();
-            app.Dogrula(di.Count == 4, "4 zorunlu belge bekleniyordu, bulunan: " + di.Count);
+            var zorunlular = satirlar.Where(s => !s.Bos("zorunlu")).ToList();
+            app.Dogrula(zorunlular.Count == 4, "4 zorunlu belge bekleniyordu, bulunan: " + zorunlular.Count);
 
             var durumlar = new[] { "alindi", "alindi", "bu_ay_yok", "eksik" };
             // Statuses are assigned by position among the mandatory rows. Any row past the fourth
             // falls back to "eksik", though the count is asserted as 4 just above.
-            var paket = di.Select((s, i) => s.Kopya().Birlestir(new Kayit
+            var paket = zorunlular.Select((s, i) => s.Kopya().Birlestir(new Kayit
             {
                 ["kalem_durum"] = i < durumlar.Length ? durumlar[i] : "eksik",
             })).ToList();
@@ -341,9 +341,9 @@ public static class MmTestler
             app.Dogrula(Math.Abs(Mm.Bakiye(app, mid) - 3000m) < 0.01m, "Cari bakiye 3.000 olmalı: " + Mm.Bakiye(app, mid).ToString(Inv));
 
             // Stopaj uygulanmayan mükellefte net = brüt + KDV.
-            var ez = YeniMukellef(app, new Kayit { ["stopaj_uygulanir"] = 0, ["tur"] = "sahis_isletme", ["vkn_tckn"] = Demo.Tckn() });
+            var stopajsiz = YeniMukellef(app, new Kayit { ["stopaj_uygulanir"] = 0, ["tur"] = "sahis_isletme", ["vkn_tckn"] = Demo.Tckn() });
             var f3 = app.Kaydet("buro_fatura", new Kayit
-                { ["mukellef_id"] = ez, ["duzenleme_tarihi"] = "2026-02-28", ["kdv_orani"] = 20, ["stopaj_orani"] = 20 },
+                { ["mukellef_id"] = stopajsiz, ["duzenleme_tarihi"] = "2026-02-28", ["kdv_orani"] = 20, ["stopaj_orani"] = 20 },
                 satirlar: new[] { new Kayit { ["aciklama"] = "Hizmet", ["miktar"] = 1, ["birim_fiyat"] = 1000 } }, secenek: sessiz);
             var fa3 = app.Bul("buro_fatura", f3)!;
             // When withholding is off for the client, it is zero even though stopaj_orani is 20:
